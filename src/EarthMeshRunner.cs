@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using KerbalKonstructs.Core;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 
 namespace KerbinHighways

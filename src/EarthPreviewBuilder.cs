@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using N = NativeCuttings;
+using N = KerbinHighways.NativeCuttings;
 
 namespace KerbinHighways
 {

@@ -11,6 +11,8 @@ namespace KerbinHighways;
 internal sealed class EarthworkField
 {
     internal const double MaximumCellPadding = 4.0;   // meters, on top of 1000 m
+    internal const double EffectMargin = EarthProfile.MaximumInfluence;   // meters
+    internal const double RefinementMargin = 4.0;     // meters
     internal const double CellSize = 1024.0;          // meters
 
     internal readonly EarthSegment[] Segments;

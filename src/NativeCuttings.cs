@@ -50,7 +50,7 @@ namespace KerbinHighways
         /// Only the first owner on the body that has a mesh service is asked; false means no owner
         /// has started building meshes yet.
         /// </summary>
-        internal static bool ReadyNear(CelestialBody body, Vector3 point, float radius)
+        internal static bool ReadyNear(CelestialBody body, Vector3 point, float radius = 24f)
         {
             foreach (Owned item in active)
                 if (item.Instance.CelestialBody == body && item.Modifier.Meshes != null)

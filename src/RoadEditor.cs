@@ -10,6 +10,7 @@ using KerbalKonstructs.Core;
 using KSP.UI;
 using KSP.UI.Screens;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 namespace KerbinHighways
 {
     [KSPAddon(KSPAddon.Startup.Flight, false)]

@@ -269,7 +269,7 @@ namespace KerbinHighways
             if (game == null || game.Mode != Game.Modes.CAREER || !settings.ChargeCareerFunds) return refuel ? new double[2] : new double[1];
             return refuel
                 ? new[] { UnitCost("LiquidFuel") * settings.LiquidFuelMultiplier, UnitCost("Oxidizer") * settings.OxidizerMultiplier }
-                : new[] { settings.ElectricChargePrice };
+                : new double[] { settings.ElectricChargePrice };
         }
 
         private static double UnitCost(string name)

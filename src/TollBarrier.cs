@@ -147,8 +147,6 @@ namespace KerbinHighways
         }
     }
 
-    internal enum TollPayment { Free, Paid, Insufficient, Unavailable }
-
     internal sealed class TollPermit
     {
         internal bool Paid { get; private set; }
