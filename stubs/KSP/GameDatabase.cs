@@ -156,7 +156,7 @@ public class GameDatabase : MonoBehaviour
     }
 }
 
-// Wavefront .obj placeholder models: `o NAME` (A/B nests B under A), v, vt, vn, f, usemtl.
+// Wavefront .obj placeholder models: `o NAME` (A/B nests B under A), v, vt, vn, f, usemtl MAT [SHADER].
 static class ObjModel
 {
     class Part
@@ -184,6 +184,7 @@ static class ObjModel
         Dictionary<string, GameObject> named = new Dictionary<string, GameObject>();
         Part current = null;
         string material = "Default";
+        Dictionary<string, string> shaders = new Dictionary<string, string>();
         Func<string, float> f = s => float.Parse(s, CultureInfo.InvariantCulture);
         foreach (string raw in File.ReadAllLines(file))
         {
@@ -213,6 +214,7 @@ static class ObjModel
                 case "vn": vn.Add(new Vector3(f(t[1]), f(t[2]), f(t[3]))); break;
                 case "usemtl":
                     material = t.Length > 1 ? t[1] : "Default";
+                    if (t.Length > 2) shaders[material] = t[2];
                     if (current != null) current.sub = -1;
                     break;
                 case "f":
@@ -258,7 +260,7 @@ static class ObjModel
             mesh.RecalculateBounds();
             part.go.AddComponent<MeshFilter>().sharedMesh = mesh;
             Material[] materials = new Material[part.materials.Count];
-            for (int i = 0; i < materials.Length; i++) materials[i] = new Material(Shader.Find("KSP/Diffuse")) { name = part.materials[i] };
+            for (int i = 0; i < materials.Length; i++) materials[i] = new Material(Shader.Find(shaders.TryGetValue(part.materials[i], out string shader) ? shader : "KSP/Diffuse")) { name = part.materials[i] };
             part.go.AddComponent<MeshRenderer>().sharedMaterials = materials;
             part.go.AddComponent<MeshCollider>().sharedMesh = mesh;
         }

@@ -146,7 +146,7 @@ public class PQS : MonoBehaviour
             surfaceMaterial = new Material(Shader.Find("Terrain/PQS/PQS Main - Optimised")) { name = "PQS Kerbin surface" };
             Texture2D ground = new Texture2D(64, 64);
             ground.name = "Kerbin ground";
-            surfaceMaterial.mainTexture = ground;
+            surfaceMaterial.SetTexture("_midTex", ground);
         }
         List<PQSMod> mods = Mods();
         int half = QuadCount / 2;

@@ -89,8 +89,9 @@ public class Vessel : MonoBehaviour
         return moved;
     }
 
-    // Host-facing: puts the vessel on the ground at lat/lon (degrees).
-    public void SetPosition(double lat, double lon)
+    // Host-facing: puts the vessel on the ground at lat/lon (degrees), or on a static's collider above the terrain
+    // there (a road deck), as its wheels would stand; a saved altitude is kept as it is.
+    public void SetPosition(double lat, double lon, double savedAltitude = double.NaN)
     {
         latitude = lat; longitude = lon;
         if (mainBody == null) mainBody = FlightGlobals.currentMainBody;
@@ -99,6 +100,11 @@ public class Vessel : MonoBehaviour
         altitude = (pqs != null ? pqs.GetSurfaceHeight(up) : mainBody.Radius) - mainBody.Radius;
         worldPosition = mainBody.GetWorldSurfacePosition(lat, lon, altitude);
         Vector3d upWorld = mainBody.GetSurfaceNVector(lat, lon);
+        RaycastHit hit;
+        if (!double.IsNaN(savedAltitude)) altitude = savedAltitude;
+        else if (Physics.Raycast((Vector3)(worldPosition + upWorld * 200), -(Vector3)upWorld, out hit, 200f) && hit.collider.GetComponent<PQ>() == null)
+            altitude += 200 - hit.distance;
+        worldPosition = mainBody.GetWorldSurfacePosition(lat, lon, altitude);
         Vector3d north = (Vector3d.up - upWorld * Vector3d.Dot(Vector3d.up, upWorld)).normalized;
         transform.position = worldPosition;
         transform.rotation = KMath.FromBasis(Vector3d.Cross(upWorld, north), upWorld, north);
@@ -155,7 +161,7 @@ public class Vessel : MonoBehaviour
             double amount;
             if (double.TryParse(res.GetValue("amount"), NumberStyles.Float, CultureInfo.InvariantCulture, out amount)) r.amount = amount;
         }
-        SetPosition(d("lat", latitude), d("lon", longitude));
+        SetPosition(d("lat", latitude), d("lon", longitude), d("alt", double.NaN));
     }
 }
 

@@ -24,7 +24,7 @@ namespace KerbinHighways.Tests
                 // The mod is bound from this test's own reference before the host looks in GameData.
                 GC.KeepAlive(typeof(RoadEditor).Assembly);
                 shared = new KspHost();
-                started = shared.Start("--save", "xunit", "--new");
+                started = shared.Start("--save", "xunit" + System.Diagnostics.Process.GetCurrentProcess().Id, "--new");
             }
             Host = shared;
             Started = started;
