@@ -40,6 +40,7 @@ public class KspHost
     {
         bool fresh = false, burst = false;
         string root = null;
+        PoolBusy();
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -114,21 +115,26 @@ public class KspHost
         for (int i = 0; i < n; i++) Engine.Frame();
     }
 
+    // Pool threads already busy when the host started (a test runner's own) are not the mod's background tasks.
+    static int outsideWork = -1;
+
     static bool PoolBusy()
     {
         int workers, ports, freeWorkers, freePorts;
         ThreadPool.GetMaxThreads(out workers, out ports);
         ThreadPool.GetAvailableThreads(out freeWorkers, out freePorts);
-        return workers - freeWorkers > 0;
+        if (outsideWork < 0) outsideWork = workers - freeWorkers;
+        return workers - freeWorkers > outsideWork;
     }
 
-    // Game seconds; background tasks get real time while any are running.
+    // Game seconds; background tasks get real time while any are running, at most as much real time as game time.
     public void Wait(double seconds)
     {
         int frames = Math.Max(1, (int)Math.Ceiling(seconds / Engine.Step));
+        var real = System.Diagnostics.Stopwatch.StartNew();
         for (int i = 0; i < frames; i++)
         {
-            for (int k = 0; k < 40 && PoolBusy(); k++) Thread.Sleep(5);
+            for (int k = 0; k < 40 && real.Elapsed.TotalSeconds < seconds && PoolBusy(); k++) Thread.Sleep(5);
             Engine.Frame();
         }
     }

@@ -185,6 +185,7 @@ static class ObjModel
         Part current = null;
         string material = "Default";
         Dictionary<string, string> shaders = new Dictionary<string, string>();
+        Dictionary<string, Material> made = new Dictionary<string, Material>();
         Func<string, float> f = s => float.Parse(s, CultureInfo.InvariantCulture);
         foreach (string raw in File.ReadAllLines(file))
         {
@@ -259,8 +260,9 @@ static class ObjModel
             else mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             part.go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            // Parts naming the same material share one Material, as an imported model's renderers do.
             Material[] materials = new Material[part.materials.Count];
-            for (int i = 0; i < materials.Length; i++) materials[i] = new Material(Shader.Find(shaders.TryGetValue(part.materials[i], out string shader) ? shader : "KSP/Diffuse")) { name = part.materials[i] };
+            for (int i = 0; i < materials.Length; i++) if (!made.TryGetValue(part.materials[i], out materials[i])) made[part.materials[i]] = materials[i] = new Material(Shader.Find(shaders.TryGetValue(part.materials[i], out string shader) ? shader : "KSP/Diffuse")) { name = part.materials[i] };
             part.go.AddComponent<MeshRenderer>().sharedMaterials = materials;
             part.go.AddComponent<MeshCollider>().sharedMesh = mesh;
         }
