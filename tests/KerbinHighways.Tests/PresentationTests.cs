@@ -69,6 +69,21 @@ namespace KerbinHighways.Tests
         }
 
         [Fact]
+        public void A1_OpenEndSittingOnTheGroundGetsARamp()
+        {
+            // A flat spot where, turned 5° and lowered one step, the Start end's corners sit
+            // 0.03–0.10 m above the terrain 3 m out: one 25-row ramp strip is added there.
+            Run("vessel goto -0.109805 -74.587303"); Run("frames 25");
+            string road = Place("straight", "D3M / Straight");
+            Run("set Rotate (°) 5"); Run("click Rotate −5°"); Run("set Move (m) 1"); Run("click Back"); Run("click Back");
+            Run("set Move (m) 0.05"); Run("click Down"); Run("frames 5");
+            int vertices = Named(road, "KH_Collision_DrivingSurface").Single().GetComponent<MeshCollider>().sharedMesh.vertexCount;
+            Remove(road);
+            Run("vessel goto -0.0972 -74.5577"); Run("frames 25");
+            Assert.Equal(6 + 50, vertices);
+        }
+
+        [Fact]
         public void A2_VisibilityFollowsVessel_MovesFarAnchorBack_RecoversPresentation()
         {
             string uuid = Place("straight", "D3M / Straight");
