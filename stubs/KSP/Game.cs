@@ -250,7 +250,6 @@ public class Funding
     public void AddFunds(double value, TransactionReasons reason)
     {
         Funds += value;
-        GameEvents.OnFundsChanged.Fire(Funds, reason);
     }
 
     // Host-facing.
@@ -268,11 +267,9 @@ public static class GamePersistence
         string path = Path.Combine(KSPUtil.ApplicationRootPath, "saves", saveFolder, saveFileName + ".sfs");
         if (saveMode == SaveMode.ABORT && File.Exists(path)) return null;
         ConfigNode gameNode = game.Save();
-        GameEvents.onGameStateSave.Fire(gameNode);
         ConfigNode root = new ConfigNode("root");
         root.AddNode(gameNode);
         root.Save(path);
-        GameEvents.onGameStateSaved.Fire(game);
         return saveFileName;
     }
 
@@ -304,57 +301,12 @@ public class EventVoid
     }
 }
 
-public class EventData<T>
-{
-    public delegate void OnEvent(T data);
-    readonly List<OnEvent> handlers = new List<OnEvent>();
-    public string name;
-    public EventData(string name) { this.name = name; }
-    public void Add(OnEvent evt) { if (!handlers.Contains(evt)) handlers.Add(evt); }
-    public void Remove(OnEvent evt) { handlers.Remove(evt); }
-    public void Fire(T data)
-    {
-        foreach (OnEvent handler in handlers.ToArray())
-        {
-            try { handler(data); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
-    }
-}
-
-public class EventData<T1, T2>
-{
-    public delegate void OnEvent(T1 a, T2 b);
-    readonly List<OnEvent> handlers = new List<OnEvent>();
-    public string name;
-    public EventData(string name) { this.name = name; }
-    public void Add(OnEvent evt) { if (!handlers.Contains(evt)) handlers.Add(evt); }
-    public void Remove(OnEvent evt) { handlers.Remove(evt); }
-    public void Fire(T1 a, T2 b)
-    {
-        foreach (OnEvent handler in handlers.ToArray())
-        {
-            try { handler(a, b); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
-    }
-}
-
 public static class GameEvents
 {
     public static EventVoid onGUIApplicationLauncherReady = new EventVoid("onGUIApplicationLauncherReady");
     public static EventVoid onGUIApplicationLauncherDestroyed = new EventVoid("onGUIApplicationLauncherDestroyed");
     public static EventVoid onHideUI = new EventVoid("onHideUI");
     public static EventVoid onShowUI = new EventVoid("onShowUI");
-    public static EventVoid onFlightReady = new EventVoid("onFlightReady");
-    public static EventData<GameScenes> onLevelWasLoaded = new EventData<GameScenes>("onLevelWasLoaded");
-    public static EventData<GameScenes> onLevelWasLoadedGUIReady = new EventData<GameScenes>("onLevelWasLoadedGUIReady");
-    public static EventData<GameScenes> onGameSceneLoadRequested = new EventData<GameScenes>("onGameSceneLoadRequested");
-    public static EventData<Vessel> onVesselChange = new EventData<Vessel>("onVesselChange");
-    public static EventData<ConfigNode> onGameStateSave = new EventData<ConfigNode>("onGameStateSave");
-    public static EventData<ConfigNode> onGameStateLoad = new EventData<ConfigNode>("onGameStateLoad");
-    public static EventData<Game> onGameStateSaved = new EventData<Game>("onGameStateSaved");
-    public static EventData<double, TransactionReasons> OnFundsChanged = new EventData<double, TransactionReasons>("OnFundsChanged");
 }
 
 [Flags]

@@ -118,7 +118,6 @@ public static class GameHost
 
     static void LeaveScene(GameScenes next)
     {
-        GameEvents.onGameSceneLoadRequested.Fire(next);
         if (Kerbin != null) Kerbin.pqsController.StopSphere();
         Engine.LoadScene();
         scenarios.Clear();
@@ -131,8 +130,6 @@ public static class GameHost
         HighLogic.CurrentGame = null;
         Funding.Instance = null;
         CreateAddons(KSPAddon.Startup.MainMenu);
-        GameEvents.onLevelWasLoaded.Fire(GameScenes.MAINMENU);
-        GameEvents.onLevelWasLoadedGUIReady.Fire(GameScenes.MAINMENU);
     }
 
     public static void StartFlight(string saveFolder, Game.Modes mode, bool loadExisting)
@@ -202,9 +199,6 @@ public static class GameHost
 
         FlightGlobals.ready = true;
         CreateAddons(KSPAddon.Startup.Flight);
-        GameEvents.onLevelWasLoaded.Fire(GameScenes.FLIGHT);
-        GameEvents.onLevelWasLoadedGUIReady.Fire(GameScenes.FLIGHT);
-        GameEvents.onVesselChange.Fire(vessel);
     }
 
     static void AddResource(Part part, string name, double amount, double max)
