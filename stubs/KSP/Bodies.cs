@@ -10,7 +10,6 @@ public class FlightGlobals : MonoBehaviour
     public static CelestialBody currentMainBody { get; set; }
     public static Vessel ActiveVessel { get; set; }
     public static List<Vessel> VesselsLoaded { get; } = new List<Vessel>();
-    public static List<Vessel> Vessels => VesselsLoaded;
     public static bool ready { get; set; }
 
     public static CelestialBody GetBodyByName(string name) { return Bodies.Find(b => b.bodyName == name); }
@@ -55,7 +54,6 @@ public class CelestialBody : MonoBehaviour
     public Vector3d GetRelSurfacePosition(double lat, double lon, double alt) { return GetRelSurfaceNVector(lat, lon) * (Radius + alt); }
     public Vector3d GetRelSurfacePosition(Vector3d worldPosition) { return KMath.InverseRotate(Rotation, worldPosition - position); }
     public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt) { return position + KMath.Rotate(Rotation, GetRelSurfacePosition(lat, lon, alt)); }
-    public Vector3d GetWorldPosition(Vector3d relative) { return position + KMath.Rotate(Rotation, relative); }
 
     Vector3d Local(Vector3d pos, bool isRadial) { return isRadial ? pos : GetRelSurfacePosition(pos); }
     public double GetLatitude(Vector3d pos, bool isRadial = false)
@@ -79,12 +77,10 @@ public class CelestialBody : MonoBehaviour
 public class ScaledSpace : MonoBehaviour
 {
     public static ScaledSpace Instance { get; private set; }
-    public static float ScaleFactor => 6000f;
     public static float InverseScaleFactor => 1f / 6000f;
     void Awake() { Instance = this; }
     void OnDestroy() { if (Instance == this) Instance = null; }
     public static Vector3d LocalToScaledSpace(Vector3d localSpacePoint) { return localSpacePoint * (1.0 / 6000.0); }
-    public static Vector3d ScaledToLocalSpace(Vector3d scaledSpacePoint) { return scaledSpacePoint * 6000.0; }
 }
 
 public class MapView : MonoBehaviour
@@ -109,9 +105,6 @@ public class FlightCamera : MonoBehaviour
     public void SetTargetVessel(Vessel vessel) { SetTargetTransform(vessel == null ? null : vessel.transform); }
     public void SetTargetTransform(Transform t) { target = t; Follow(); }
     public void SetTarget(Transform t) { SetTargetTransform(t); }
-    public void DeactivateUpdate() { updateActive = false; }
-    public void ActivateUpdate() { updateActive = true; }
-    public Transform GetCameraTransform() { return mainCamera != null ? mainCamera.transform : transform; }
 
     void LateUpdate() { if (updateActive) Follow(); }
 

@@ -42,9 +42,6 @@ public class ConfigNode
     public ConfigNode(string name) { this.name = name ?? ""; }
 
     public bool HasValue(string name) { return values.items.Any(v => v.name == name); }
-    public bool HasNode(string name) { return nodes.items.Any(n => n.name == name); }
-    public int CountValues => values.Count;
-    public int CountNodes => nodes.Count;
 
     public string GetValue(string name)
     {
@@ -52,7 +49,6 @@ public class ConfigNode
         return null;
     }
 
-    public string[] GetValues(string name) { return values.items.Where(v => v.name == name).Select(v => v.value).ToArray(); }
 
     public bool TryGetValue(string name, ref string value)
     {
@@ -88,21 +84,6 @@ public class ConfigNode
         return Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
-    public void RemoveValue(string name)
-    {
-        int i = values.items.FindIndex(v => v.name == name);
-        if (i >= 0) values.items.RemoveAt(i);
-    }
-    public void RemoveValues(string name) { values.items.RemoveAll(v => v.name == name); }
-    public void RemoveNode(string name)
-    {
-        int i = nodes.items.FindIndex(n => n.name == name);
-        if (i >= 0) nodes.items.RemoveAt(i);
-    }
-    public void RemoveNode(ConfigNode node) { nodes.items.Remove(node); }
-    public void RemoveNodes(string name) { nodes.items.RemoveAll(n => n.name == name); }
-    public void ClearData() { values.items.Clear(); nodes.items.Clear(); }
-
     public ConfigNode GetNode(string name)
     {
         foreach (ConfigNode n in nodes.items) if (n.name == name) return n;
@@ -134,12 +115,6 @@ public class ConfigNode
         foreach (Value v in values.items) copy.values.items.Add(new Value(v.name, v.value));
         foreach (ConfigNode n in nodes.items) copy.nodes.items.Add(n.CreateCopy());
         return copy;
-    }
-
-    public void CopyTo(ConfigNode node)
-    {
-        foreach (Value v in values.items) node.values.items.Add(new Value(v.name, v.value));
-        foreach (ConfigNode n in nodes.items) node.nodes.items.Add(n.CreateCopy());
     }
 
     public override string ToString()

@@ -180,8 +180,6 @@ public class GameParameters
     {
         public string title;
         public string toolTip;
-        public bool autoPersistance = true;
-        public GameMode gameMode = GameMode.ANY;
         public CustomParameterUI(string title) { this.title = title; }
     }
 
@@ -190,17 +188,7 @@ public class GameParameters
         public float minValue;
         public float maxValue = 1;
         public int stepCount = 11;
-        public string displayFormat = "N2";
-        public bool asPercentage;
         public CustomFloatParameterUI(string title) : base(title) { }
-    }
-
-    public class CustomIntParameterUI : CustomParameterUI
-    {
-        public int minValue;
-        public int maxValue = 10;
-        public int stepSize = 1;
-        public CustomIntParameterUI(string title) : base(title) { }
     }
 
     readonly Dictionary<Type, CustomParameterNode> custom = new Dictionary<Type, CustomParameterNode>();
@@ -332,12 +320,4 @@ public static class InputLockManager
     }
     public static ControlTypes SetControlLock(string lockID) { return SetControlLock(ControlTypes.All, lockID); }
     public static void RemoveControlLock(string lockID) { lockStack.Remove(lockID); }
-    public static ControlTypes GetControlLock(string lockID)
-    {
-        ControlTypes locks;
-        return lockStack.TryGetValue(lockID, out locks) ? locks : ControlTypes.None;
-    }
-    public static bool IsLocked(ControlTypes locks) { return lockStack.Values.Any(l => (l & locks) != 0); }
-    public static bool IsUnlocked(ControlTypes locks) { return !IsLocked(locks); }
-    public static void ClearControlLocks() { lockStack.Clear(); }
 }

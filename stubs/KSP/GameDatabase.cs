@@ -31,7 +31,6 @@ public class GameDatabase : MonoBehaviour
     {
         public string name;
         public Texture2D texture;
-        public bool isNormalMap;
         public bool isReadable;
         public TextureInfo(string name, Texture2D texture) { this.name = name; this.texture = texture; }
     }
@@ -130,9 +129,6 @@ public class GameDatabase : MonoBehaviour
         url = StripExtension(url);
         return databaseTexture.FirstOrDefault(t => t.name == url);
     }
-
-    public bool ExistsTexture(string url) { return GetTextureInfo(url) != null; }
-    public bool ExistsModel(string url) { return url != null && models.ContainsKey(StripExtension(url)); }
 
     static string StripExtension(string url)
     {

@@ -16,7 +16,6 @@ public class PQS : MonoBehaviour
         public double latitude, longitude;
         public double u, v;
         public Color vertColor;
-        public bool allowScatter = true;
     }
 
     public double radius = 600000;
@@ -289,7 +288,6 @@ public class PQSMod : MonoBehaviour
     public virtual void OnVertexBuild(PQS.VertexBuildData data) { }
     public virtual void OnQuadBuilt(PQ quad) { }
     public virtual void OnQuadDestroy(PQ quad) { }
-    public virtual double GetVertexMaxHeight() { return 0; }
 }
 
 public class PQSMod_MapDecal : PQSMod
@@ -298,16 +296,13 @@ public class PQSMod_MapDecal : PQSMod
     public double radius;
     public double angle;
     public MapSO heightMap;
-    public MapSO colorMap;
     public float heightMapDeformity;
     public bool absolute;
     public double absoluteOffset;
     public bool useAlphaHeightSmoothing;
     public float smoothHeight;
-    public float smoothColor;
     public bool cullBlack;
     public bool removeScatter;
-    public bool DEBUG_HighlightInclusion;
 }
 
 public class MapSO : ScriptableObject
@@ -332,14 +327,6 @@ public class PQSSurfaceObject : MonoBehaviour
 
 public class PQSCity : PQSSurfaceObject
 {
-    public class LODRange
-    {
-        public float visibleRange;
-        public GameObject[] objects = new GameObject[0];
-        public GameObject[] renderers = new GameObject[0];
-    }
-
-    public LODRange[] lod = new LODRange[0];
     public Vector3 repositionRadial;
     public double repositionRadiusOffset;
     public bool repositionToSphere = true;

@@ -43,7 +43,6 @@ public class Vessel : MonoBehaviour
     public bool isActiveVessel => FlightGlobals.ActiveVessel == this;
     public string GetDisplayName() { return vesselName; }
     public Vector3d GetWorldPos3D() { return worldPosition; }
-    public Vector3d CoMD => worldPosition;
 
     public float GetTotalMass()
     {
@@ -167,7 +166,6 @@ public class Vessel : MonoBehaviour
 
 public class Part : MonoBehaviour
 {
-    public string partName = "KH.RoverBody";
     public float mass = 2.5f;
     public Vessel vessel;
     public PartResourceList Resources = new PartResourceList();

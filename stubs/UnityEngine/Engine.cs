@@ -8,24 +8,15 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-    public enum RuntimePlatform { WindowsPlayer = 2, OSXPlayer = 1, LinuxPlayer = 13 }
 
     public static class Time
     {
         internal static float s_Time, s_Real, s_Delta = 0.02f;
         internal static int s_Frame;
         public static float time { get { return s_Time; } }
-        public static float deltaTime { get { return s_Delta * timeScale; } }
         public static float unscaledTime { get { return s_Time; } }
         public static float unscaledDeltaTime { get { return s_Delta; } }
-        public static float fixedTime { get { return s_Time; } }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
-        public static float smoothDeltaTime { get { return s_Delta; } }
-        public static float timeSinceLevelLoad { get { return s_Time - Engine.s_LevelLoaded; } }
         public static float realtimeSinceStartup { get { return s_Real; } }
-        public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get { return s_Frame; } }
         public static bool inFixedTimeStep { get; internal set; }
     }
@@ -34,44 +25,20 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
-        public static bool isBatchMode { get { return true; } }
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static string version { get { return "1.12.5"; } }
-        public static string unityVersion { get { return "2019.4.18f1"; } }
-        public static string productName { get { return "Kerbal Space Program"; } }
-        public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
-        public static string dataPath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
-        public static string persistentDataPath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
-        public static bool isFocused { get { return true; } }
-        public static void Quit() { Engine.QuitRequested = true; }
         internal static void Raise(string message, string trace, LogType type) { logMessageReceived?.Invoke(message, trace, type); }
     }
 
     public static class Debug
     {
-        public static bool isDebugBuild { get { return false; } }
         static void Write(string text, LogType type) { Engine.Log?.Invoke(text); Application.Raise(text, "", type); }
         public static void Log(object message) { Write(message == null ? "Null" : message.ToString(), LogType.Log); }
         public static void Log(object message, Object context) { Log(message); }
-        public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
         public static void LogWarning(object message) { Write("[WRN] " + message, LogType.Warning); }
         public static void LogWarning(object message, Object context) { LogWarning(message); }
-        public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
         public static void LogError(object message) { Write("[ERR] " + message, LogType.Error); }
         public static void LogError(object message, Object context) { LogError(message); }
-        public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
         public static void LogException(Exception exception) { Write("[EXC] " + exception, LogType.Exception); }
         public static void LogException(Exception exception, Object context) { LogException(exception); }
-        public static void Assert(bool condition) { if (!condition) Write("[ERR] Assertion failed", LogType.Assert); }
-        public static void Assert(bool condition, object message) { if (!condition) Write("[ERR] Assertion failed: " + message, LogType.Assert); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
     }
 
     // Host-facing runtime: object registry, Unity's frame order, messages, coroutines, deferred destruction.
@@ -79,7 +46,6 @@ namespace UnityEngine
     {
         public static Action<string> Log = Console.WriteLine;
         public static float Step { get; set; } = 0.02f;
-        public static bool QuitRequested { get; set; }
         internal static float s_LevelLoaded;
         static readonly List<GameObject> s_Objects = new List<GameObject>();
         static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
@@ -132,7 +98,7 @@ namespace UnityEngine
             foreach (var cam in Cameras())
             {
                 Camera.current = cam;
-                try { Camera.onPreCull?.Invoke(cam); Camera.onPreRender?.Invoke(cam); Camera.onPostRender?.Invoke(cam); }
+                try { Camera.onPreCull?.Invoke(cam); }
                 catch (Exception e) { Debug.LogException(e); }
             }
             Camera.current = null;
@@ -410,14 +376,11 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get { return "KSP"; } }
-        public bool isLoaded { get { return true; } }
-        public GameObject[] GetRootGameObjects() { return new System.Collections.Generic.List<GameObject>(Engine.Roots()).ToArray(); }
     }
 
     public static class SceneManager
     {
         public static event System.Action<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() { return new Scene(); }
         internal static void RaiseLoaded() { sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single); }
     }
 }

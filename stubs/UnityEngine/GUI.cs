@@ -133,6 +133,5 @@ namespace UnityEngine
         {
             return GUIHost.Place(width, height, options, null);
         }
-        public static Rect GetLastRect() { return GUIHost.LastRect; }
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public struct CombineInstance
     {
@@ -96,22 +95,12 @@ namespace UnityEngine
         public Vector4[] tangents { get { Readable(); return (Vector4[])m_Tangents.Clone(); } set { value = value ?? new Vector4[0]; if (Fits(value.Length, "tangents")) m_Tangents = (Vector4[])value.Clone(); } }
         public Color[] colors { get { Readable(); return (Color[])m_Colors.Clone(); } set { value = value ?? new Color[0]; if (Fits(value.Length, "colors")) m_Colors = (Color[])value.Clone(); } }
 
-        public Color32[] colors32
-        {
-            get { Readable(); return Array.ConvertAll(m_Colors, c => (Color32)c); }
-            set { value = value ?? new Color32[0]; if (Fits(value.Length, "colors")) m_Colors = Array.ConvertAll(value, c => (Color)c); }
-        }
-
         Vector2[] GetUV(int channel) { Readable(); return (Vector2[])m_UV[channel].Clone(); }
         void SetUV(int channel, Vector2[] value) { value = value ?? new Vector2[0]; if (Fits(value.Length, "uv")) m_UV[channel] = (Vector2[])value.Clone(); }
         public Vector2[] uv { get { return GetUV(0); } set { SetUV(0, value); } }
         public Vector2[] uv2 { get { return GetUV(1); } set { SetUV(1, value); } }
         public Vector2[] uv3 { get { return GetUV(2); } set { SetUV(2, value); } }
         public Vector2[] uv4 { get { return GetUV(3); } set { SetUV(3, value); } }
-        public Vector2[] uv5 { get { return GetUV(4); } set { SetUV(4, value); } }
-        public Vector2[] uv6 { get { return GetUV(5); } set { SetUV(5, value); } }
-        public Vector2[] uv7 { get { return GetUV(6); } set { SetUV(6, value); } }
-        public Vector2[] uv8 { get { return GetUV(7); } set { SetUV(7, value); } }
 
         public int[] triangles
         {
@@ -145,13 +134,8 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh) { SetTriangles(triangles.ToArray(), submesh, true, 0); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { SetTriangles(triangles.ToArray(), submesh, calculateBounds, 0); }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) { SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetTriangles(indices, submesh, true, 0); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) { SetTriangles(indices, submesh, calculateBounds, 0); }
         public int[] GetTriangles(int submesh) { Readable(); return (int[])m_SubMeshes[submesh].Clone(); }
         public void GetTriangles(List<int> triangles, int submesh) { Readable(); triangles.Clear(); triangles.AddRange(m_SubMeshes[submesh]); }
-        public int[] GetIndices(int submesh) { return GetTriangles(submesh); }
-        public uint GetIndexCount(int submesh) { return (uint)m_SubMeshes[submesh].Length; }
-        public MeshTopology GetTopology(int submesh) { return MeshTopology.Triangles; }
         internal int[] RawTriangles(int submesh) { return m_SubMeshes[submesh]; }
         internal Vector3[] RawVertices { get { return m_Vertices; } }
 
@@ -159,25 +143,10 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals.ToArray(); }
         public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
-        public void SetTangents(List<Vector4> inTangents) { tangents = inTangents.ToArray(); }
-        public void SetTangents(Vector4[] inTangents) { tangents = inTangents; }
-        public void SetColors(List<Color> inColors) { colors = inColors.ToArray(); }
-        public void SetColors(Color[] inColors) { colors = inColors; }
-        public void SetColors(List<Color32> inColors) { colors32 = inColors.ToArray(); }
-        public void SetColors(Color32[] inColors) { colors32 = inColors; }
         public void SetUVs(int channel, List<Vector2> uvs) { SetUV(channel, uvs.ToArray()); }
         public void SetUVs(int channel, Vector2[] uvs) { SetUV(channel, uvs); }
         public void SetUVs(int channel, List<Vector3> uvs) { SetUV(channel, uvs.ConvertAll(v => (Vector2)v).ToArray()); }
         public void SetUVs(int channel, List<Vector4> uvs) { SetUV(channel, uvs.ConvertAll(v => (Vector2)v).ToArray()); }
-        public void GetVertices(List<Vector3> vertices) { Readable(); vertices.Clear(); vertices.AddRange(m_Vertices); }
-        public void GetNormals(List<Vector3> normals) { Readable(); normals.Clear(); normals.AddRange(m_Normals); }
-        public void GetTangents(List<Vector4> tangents) { Readable(); tangents.Clear(); tangents.AddRange(m_Tangents); }
-        public void GetColors(List<Color> colors) { Readable(); colors.Clear(); colors.AddRange(m_Colors); }
-        public void GetColors(List<Color32> colors) { Readable(); colors.Clear(); colors.AddRange(colors32); }
-        public void GetUVs(int channel, List<Vector2> uvs) { Readable(); uvs.Clear(); uvs.AddRange(m_UV[channel]); }
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void Optimize() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_Readable = false; }
 
         public void Clear() { Clear(true); }

@@ -29,7 +29,6 @@ namespace UnityEngine
         internal bool Live { get { return m_Enabled && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy; } }
         internal virtual Bounds LocalBounds { get { return new Bounds(); } }
         public Bounds bounds { get { return Live ? Physics.WorldBounds(transform, LocalBounds) : new Bounds(); } }
-        public Vector3 ClosestPointOnBounds(Vector3 position) { return bounds.ClosestPoint(position); }
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -121,11 +120,9 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static void SyncTransforms() { }
 
         internal static Bounds WorldBounds(Transform t, Bounds local)
@@ -188,21 +185,6 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Cast(ray, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(new Ray(start, end - start), out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         }
     }
 }

@@ -35,7 +35,6 @@ namespace UnityEngine
             return s;
         }
 
-        public static int PropertyToID(string name) { return name.GetHashCode(); }
         internal override Object Duplicate() { return this; }
     }
 
@@ -58,10 +57,6 @@ namespace UnityEngine
         public int renderQueue { get { return m_RenderQueue >= 0 ? m_RenderQueue : m_Shader != null ? m_Shader.renderQueue : 2000; } set { m_RenderQueue = value; } }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public Vector2 mainTextureScale { get { return GetTextureScale("_MainTex"); } set { SetTextureScale("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
-        public string[] shaderKeywords { get { var k = new string[m_Keywords.Count]; m_Keywords.CopyTo(k); return k; } set { m_Keywords.Clear(); foreach (var s in value) m_Keywords.Add(s); } }
-        public int passCount { get { return 1; } }
 
         public bool HasProperty(string name)
         {
@@ -74,19 +69,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { m_Textures[name] = value; }
         public Texture GetTexture(string name) { return m_Textures.TryGetValue(name, out var t) ? t : null; }
         public void SetFloat(string name, float value) { m_Floats[name] = value; }
-        public float GetFloat(string name) { return m_Floats.TryGetValue(name, out var f) ? f : 0f; }
-        public void SetInt(string name, int value) { m_Floats[name] = value; }
-        public int GetInt(string name) { return (int)GetFloat(name); }
-        public void SetVector(string name, Vector4 value) { m_Vectors[name] = value; }
-        public Vector4 GetVector(string name) { return m_Vectors.TryGetValue(name, out var v) ? v : m_Colors.TryGetValue(name, out var c) ? (Vector4)c : Vector4.zero; }
-        public void SetTextureScale(string name, Vector2 value) { m_Scales[name] = value; }
-        public Vector2 GetTextureScale(string name) { return m_Scales.TryGetValue(name, out var v) ? v : Vector2.one; }
-        public void SetTextureOffset(string name, Vector2 value) { m_Offsets[name] = value; }
-        public Vector2 GetTextureOffset(string name) { return m_Offsets.TryGetValue(name, out var v) ? v : Vector2.zero; }
-        public void EnableKeyword(string keyword) { m_Keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
-        public void SetOverrideTag(string tag, string value) { }
         public string[] GetTexturePropertyNames() { var n = new List<string>(m_Textures.Keys); if (m_Shader != null && m_Shader.m_Properties.Contains("_MainTex") && !n.Contains("_MainTex")) n.Insert(0, "_MainTex"); return n.ToArray(); }
 
         public void CopyPropertiesFromMaterial(Material m)
@@ -111,8 +93,6 @@ namespace UnityEngine
         public int anisoLevel { get; set; } = 1;
         public float mipMapBias { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get { return wrapMode; } set { wrapMode = value; } }
-        public TextureWrapMode wrapModeV { get { return wrapMode; } set { wrapMode = value; } }
         public virtual bool isReadable { get { return true; } }
         public virtual int mipmapCount { get { return 1; } }
 
@@ -182,15 +162,6 @@ namespace UnityEngine
             return y * m_Width + x;
         }
 
-        public Color GetPixel(int x, int y) { CheckRead(); return m_Width == 0 ? Color.clear : m_Pixels[Index(x, y)]; }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckRead(); if (m_Width == 0) return Color.clear;
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f; int x = Mathf.FloorToInt(fx), y = Mathf.FloorToInt(fy); float tx = fx - x, ty = fy - y;
-            var a = Color.LerpUnclamped(m_Pixels[Index(x, y)], m_Pixels[Index(x + 1, y)], tx); var b = Color.LerpUnclamped(m_Pixels[Index(x, y + 1)], m_Pixels[Index(x + 1, y + 1)], tx);
-            return Color.LerpUnclamped(a, b, ty);
-        }
 
         public Color[] GetPixels() { CheckRead(); return (Color[])m_Pixels.Clone(); }
         public Color[] GetPixels(int miplevel) { return GetPixels(); }
@@ -204,7 +175,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() { CheckRead(); return Array.ConvertAll(m_Pixels, c => (Color32)c); }
         public Color32[] GetPixels32(int miplevel) { return GetPixels32(); }
-        public void SetPixel(int x, int y, Color color) { CheckWrite(); if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = Store(color); }
 
         public void SetPixels(Color[] colors)
         {
@@ -250,8 +220,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool Reinitialize(int width, int height) { return Resize(width, height); }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { return Resize(width, height, format, hasMipMap); }
 
         public void Compress(bool highQuality)
         {
@@ -290,9 +258,6 @@ namespace UnityEngine
                 }
             return Png.Encode(m_Width, m_Height, rgba);
         }
-
-        // Host-facing: writes the texture's current pixels as an RGBA PNG file (readable or not).
-        public static void EncodeToPNGFile(Texture2D texture, string path) { File.WriteAllBytes(path, texture.EncodeToPNG()); }
     }
 
     static class Png
@@ -358,7 +323,6 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.m_Pixels = new Color[temp.m_Width * temp.m_Height]; }
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; }
-        public bool IsCreated() { return m_Created; }
         public override bool isReadable { get { return false; } }
     }
 
@@ -450,17 +414,13 @@ namespace UnityEngine
 
     public sealed class Animation : Behaviour
     {
-        public bool isPlaying { get { return false; } }
-        public bool playAutomatically { get; set; } = true;
-        public bool Play() { return false; }
-        public bool Play(string animation) { return false; }
         public void Stop() { }
     }
 
     public sealed class Camera : Behaviour
     {
         public delegate void CameraCallback(Camera cam);
-        public static CameraCallback onPreCull, onPreRender, onPostRender;
+        public static CameraCallback onPreCull;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -468,7 +428,6 @@ namespace UnityEngine
         public float depth { get; set; }
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         public int pixelHeight { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
@@ -489,8 +448,6 @@ namespace UnityEngine
         }
 
         public static Camera current { get; internal set; }
-        public static Camera[] allCameras { get { return new List<Camera>(Engine.Cameras()).ToArray(); } }
-        public static int allCamerasCount { get { return allCameras.Length; } }
 
         // A pinhole camera: vertical field of view, screen origin bottom-left, looking along its +z.
         public Ray ScreenPointToRay(Vector3 pos)
@@ -500,24 +457,6 @@ namespace UnityEngine
             var dir = transform.rotation * local;
             return new Ray(transform.position + dir * nearClipPlane, dir);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            if (Math.Abs(p.z) < 1E-12f) return new Vector3(0, 0, p.z);
-            return new Vector3((p.x / (p.z * t * aspect) + 1f) * 0.5f * pixelWidth, (p.y / (p.z * t) + 1f) * 0.5f * pixelHeight, p.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            float t = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = new Vector3((2f * position.x / Math.Max(1, pixelWidth) - 1f) * t * aspect * position.z, (2f * position.y / Math.Max(1, pixelHeight) - 1f) * t * position.z, position.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        public Ray ViewportPointToRay(Vector3 pos) { return ScreenPointToRay(new Vector3(pos.x * pixelWidth, pos.y * pixelHeight, pos.z)); }
-        public Vector3 WorldToViewportPoint(Vector3 position) { var s = WorldToScreenPoint(position); return new Vector3(s.x / Math.Max(1, pixelWidth), s.y / Math.Max(1, pixelHeight), s.z); }
 
         internal override void CopyFrom(Component source, Func<object, object> remap)
         {
