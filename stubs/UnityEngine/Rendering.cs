@@ -164,48 +164,14 @@ namespace UnityEngine
 
 
         public Color[] GetPixels() { CheckRead(); return (Color[])m_Pixels.Clone(); }
-        public Color[] GetPixels(int miplevel) { return GetPixels(); }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckRead(); var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = m_Pixels[(y + j) * m_Width + x + i];
-            return r;
-        }
 
         public Color32[] GetPixels32() { CheckRead(); return Array.ConvertAll(m_Pixels, c => (Color32)c); }
-        public Color32[] GetPixels32(int miplevel) { return GetPixels32(); }
-
-        public void SetPixels(Color[] colors)
-        {
-            CheckWrite();
-            if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
-            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
-        }
-
-        public void SetPixels(Color[] colors, int miplevel) { if (miplevel == 0) SetPixels(colors); }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckWrite();
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++)
-                if (x + i < m_Width && y + j < m_Height) m_Pixels[(y + j) * m_Width + x + i] = Store(colors[j * blockWidth + i]);
-        }
 
         public void SetPixels32(Color32[] colors)
         {
             CheckWrite();
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
             for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
-        }
-
-        public void SetPixels32(Color32[] colors, int miplevel) { if (miplevel == 0) SetPixels32(colors); }
-
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
-        {
-            CheckWrite();
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++)
-                if (x + i < m_Width && y + j < m_Height) m_Pixels[(y + j) * m_Width + x + i] = Store(colors[j * blockWidth + i]);
         }
 
         public void Apply() { Apply(true, false); }
