@@ -1069,15 +1069,17 @@ namespace KerbinHighways
             GUILayout.BeginHorizontal();
             GUILayout.Label(label, GUILayout.Width(195));
             string name = label + signElement;
-            // The buffer is kept per label and element while the field has focus. Values that do
-            // not parse, or that are unchanged, leave the model alone and report no change.
+            // The buffer is kept per label and element while the field has focus. Text the user
+            // has not changed, values that do not parse, or that are unchanged, leave the model
+            // alone and report no change.
             if (!signInputs.ContainsKey(name) || GUI.GetNameOfFocusedControl() != name)
                 signInputs[name] = value.ToString(Numbers.Culture);
             GUI.SetNextControlName(name);
             string text = GUILayout.TextField(signInputs[name]);
+            bool typed = text != signInputs[name];
             signInputs[name] = text;
             GUILayout.EndHorizontal();
-            if (!int.TryParse(text, NumberStyles.Integer, Numbers.Culture, out int parsed) || parsed == value) return false;
+            if (!typed || !int.TryParse(text, NumberStyles.Integer, Numbers.Culture, out int parsed) || parsed == value) return false;
             value = parsed;
             return true;
         }

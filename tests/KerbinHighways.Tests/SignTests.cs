@@ -73,6 +73,8 @@ namespace KerbinHighways.Tests
                 R("click Copy this preset into a freeform layout");
                 Assert.Contains("SelectionGrid \"5 Text J1\"", R("gui"));
                 R("click + Panel");
+                // The X field keeps focus with "100" typed; the buttons' results must still stand.
+                R("set X 100");
                 R("click Centre horizontally");
                 R("click Centre vertically");
                 R("click Back one");
@@ -96,6 +98,7 @@ namespace KerbinHighways.Tests
                 var state = HighwaysSave.Current.Roads[sign.UUID];
                 Assert.Equal("Freeform", state.Layout);
                 Assert.Equal(new[] { "Text", "Text", "Route", "Arrow", "Panel", "Text" }, state.SignElements.Select(e => e.Kind));
+                Assert.Equal(new[] { 344, 65 }, state.SignElements.Skip(4).Select(e => e.X));
                 Assert.Equal(new Color32(0, 83, 59, 255), At((Texture2D)Face(sign, "SignFace").mainTexture, 544, 656));
             }
             finally { Remove(); }
