@@ -150,6 +150,10 @@ public static class GameHost
         GameObject partObject = new GameObject("KH.RoverBody");
         partObject.transform.SetParent(vessel.transform, false);
         Part part = partObject.AddComponent<Part>();
+        // The rover's body: 2.4 m wide, 1.2 m tall from 0.3 m above its wheels' contact, 3.6 m long.
+        BoxCollider body = partObject.AddComponent<BoxCollider>();
+        body.center = new Vector3(0f, 0.9f, 0f);
+        body.size = new Vector3(2.4f, 1.2f, 3.6f);
         part.vessel = vessel;
         vessel.rootPart = part;
         vessel.parts.Add(part);

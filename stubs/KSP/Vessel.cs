@@ -99,9 +99,11 @@ public class Vessel : MonoBehaviour
         altitude = (pqs != null ? pqs.GetSurfaceHeight(up) : mainBody.Radius) - mainBody.Radius;
         worldPosition = mainBody.GetWorldSurfacePosition(lat, lon, altitude);
         Vector3d upWorld = mainBody.GetSurfaceNVector(lat, lon);
-        RaycastHit hit;
+        // The nearest collider below that is not the vessel's own.
+        RaycastHit hit = Physics.RaycastAll(new Ray((Vector3)(worldPosition + upWorld * 200), -(Vector3)upWorld), 200f)
+            .Where(h => h.collider.GetComponentInParent<Vessel>() != this).OrderBy(h => h.distance).FirstOrDefault();
         if (!double.IsNaN(savedAltitude)) altitude = savedAltitude;
-        else if (Physics.Raycast((Vector3)(worldPosition + upWorld * 200), -(Vector3)upWorld, out hit, 200f) && hit.collider.GetComponent<PQ>() == null)
+        else if (hit.collider != null && hit.collider.GetComponent<PQ>() == null)
             altitude += 200 - hit.distance;
         worldPosition = mainBody.GetWorldSurfacePosition(lat, lon, altitude);
         Vector3d north = (Vector3d.up - upWorld * Vector3d.Dot(Vector3d.up, upWorld)).normalized;

@@ -95,6 +95,14 @@ namespace KerbinHighways.Tests
             Run("setting TollSettings RequirePayments false");
             Run("frames 10");
             Assert.All(Barriers(uuid), Assert.False);
+            // A rover parked on the line of side 1, lane 0 keeps that barrier open until it has moved away.
+            Run("vessel move 16 66");
+            Run("setting TollSettings RequirePayments true");
+            Run("frames 10");
+            Assert.Equal(new[] { true, true, true, false, true, true }, Barriers(uuid));
+            Run("vessel move 0 -20");
+            Run("frames 10");
+            Assert.All(Barriers(uuid), Assert.True);
         }
 
         [Fact]
