@@ -307,7 +307,7 @@ public sealed class CuttingMeshService : MonoBehaviour
                 createdConcreteVisual.AddComponent<MeshFilter>().sharedMesh = createdConcrete;
                 createdConcreteVisual.AddComponent<MeshRenderer>().sharedMaterial = s.ConcreteMaterial;
                 createdConcreteVisual.SetActive(ConcreteVisible(s.Quad.gameObject.activeInHierarchy,
-                    s.Quad.isVisible, s.Quad.meshRenderer.enabled, true));
+                    s.Quad.isVisible, s.Quad.meshRenderer != null && s.Quad.meshRenderer.enabled, true));
             }
             else mesh.SetTriangles(output.Triangles, 0, false);
             mesh.bounds = result.Bounds;

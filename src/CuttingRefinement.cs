@@ -179,7 +179,7 @@ namespace KerbinHighways
                 Vector3d p = input.Origin + input.X * source.x + input.Y * source.y + input.Z * source.z;
                 Vector3d d = p.normalized, surface = d * input.Radius;
                 low = Min(low, surface); high = Max(high, surface);
-                vertices.Add(new Vertex { Point = p, Direction = d, Surface = surface, Height = p.magnitude, Normal = input.Normals.Length == 0 ? (Vector3)d : input.Normals[i], Tangent = input.Tangents.Length == 0 ? new Vector4(1, 0, 0, 1) : input.Tangents[i], Colour = input.Colours.Length == 0 ? Color.white : input.Colours[i], U0 = UV(input.UV[0], i), U1 = UV(input.UV[1], i), U2 = UV(input.UV[2], i), U3 = UV(input.UV[3], i) });
+                vertices.Add(new Vertex { Point = p, Direction = d, Surface = surface, Height = p.magnitude, Normal = input.Normals.Length == 0 ? (Vector3)new Vector3d(Vector3d.Dot(d, input.X), Vector3d.Dot(d, input.Y), Vector3d.Dot(d, input.Z)).normalized : input.Normals[i], Tangent = input.Tangents.Length == 0 ? new Vector4(1, 0, 0, 1) : input.Tangents[i], Colour = input.Colours.Length == 0 ? Color.white : input.Colours[i], U0 = UV(input.UV[0], i), U1 = UV(input.UV[1], i), U2 = UV(input.UV[2], i), U3 = UV(input.UV[3], i) });
             }
             if (progress != null) progress("finding roads");
             // The field query is coarse, so each road's endpoint box, grown by width and margins,

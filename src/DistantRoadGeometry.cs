@@ -319,6 +319,21 @@ namespace KerbinHighways
         }
 
         /// <summary>
+        /// Drops a geometry entry that no piece shows any more, with its meshes and its share of
+        /// the byte budget, so moved or deleted placement-keyed roads do not fill the budget.
+        /// </summary>
+        private void Release(Cache entry)
+        {
+            if (entry == null) return;
+            foreach (var piece in pieces.Values) if (piece.Geometry == entry) return;
+            string key = null;
+            foreach (var pair in cache) if (pair.Value == entry) key = pair.Key;
+            if (key != null) cache.Remove(key);
+            foreach (var mesh in entry.Meshes) if (mesh != null) Destroy(mesh);
+            bytes -= entry.Bytes;
+        }
+
+        /// <summary>
         /// Uploads at most one mesh per frame. It also stops at the first build still running, so
         /// entries further along wait until it is done.
         /// </summary>
@@ -365,7 +380,9 @@ namespace KerbinHighways
             foreach (var key in removed)
             {
                 if (pieces[key].Root != null) Destroy(pieces[key].Root);
+                var geometry = pieces[key].Geometry;
                 pieces.Remove(key);
+                Release(geometry);
             }
             ids.Clear(); ids.AddRange(save.Roads.Keys);
             if (cursor >= ids.Count) cursor = 0;
@@ -430,8 +447,10 @@ namespace KerbinHighways
                 // next tick asks again.
                 if (geometry == null || geometry.Failed) return;
                 if (piece?.Root != null) Destroy(piece.Root);
+                var previous = piece?.Geometry;
                 piece = new Piece { Id = id, Definition = definition.Id, Geometry = geometry };
                 pieces[id] = piece;
+                Release(previous);
                 dirty = true;
             }
             if (!piece.Geometry.Ready) return;

@@ -127,7 +127,16 @@ namespace KerbinHighways
             if (reset == null) yield break;
             Status = "Removing all generated terrain and clearing fill/cutting caches…";
             while (!reset.IsCompleted) yield return int.MinValue;
-            var removed = reset.GetAwaiter().GetResult();
+            int removed;
+            // A failed clear fails this run, but still ends the reset, so later builds neither
+            // rethrow its fault nor use the retired fill cache.
+            try { removed = reset.GetAwaiter().GetResult(); }
+            catch (Exception) when (ReferenceEquals(cacheResetWork, reset))
+            {
+                fillCache = new(CacheDirectory("FillCache"));
+                cacheResetWork = null;
+                throw;
+            }
             // A newer hard reset may have replaced the task while this one was awaited; only the
             // run that awaited the current task swaps in a fresh fill cache and clears the field,
             // so a later reset is not treated as finished.

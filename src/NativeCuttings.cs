@@ -273,8 +273,11 @@ namespace KerbinHighways
             // The old set is removed only after the new set has been built and verified.
             List<Owned> old = active;
             active = replacement;
+            // The old set's body is read before removal, so a set on another body is refreshed too.
+            CelestialBody previous = old.Count > 0 && (object)old[0].Instance != null ? old[0].Instance.CelestialBody : null;
             Remove(old);
             if (replacement.Count > 0 || old.Count > 0) Refresh(body);
+            if (previous != null && previous != body && previous.pqsController != null) Refresh(previous);
         }
 
 

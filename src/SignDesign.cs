@@ -88,7 +88,7 @@ namespace KerbinHighways {
         // Route text gets the "Route" kind only when SignLayout picked the motorway font.
         foreach (SignTextField f in SignLayout.Fields(s,errors)) a.Add(Text(f.Text,f.X,f.Y,f.Width,f.Scale,f.Font=="Motorway"?"Route":"Text"));
         // Panels and arrows are inserted at the front so they draw beneath the text.
-        if (s.Layout=="Fork") { a.Insert(0,Panel(474,825,76,355,"Ink")); a.Add(Arrow(170,500,342,350,-128)); a.Add(Arrow(512,500,342,350,-52)); }
+        if (s.Layout=="Fork") { a.Insert(0,Panel(474,825,76,355,"Ink")); a.Insert(1,Arrow(170,500,342,350,-128)); a.Insert(2,Arrow(512,500,342,350,-52)); }
         else { bool right=s.Layout=="Right exit"; int split=right?190:850; a.Insert(0,Arrow(split-76,360,152,820)); if (s.Layout!="Straight") a.Insert(0,Arrow(right?190:410,790,right?420:440,290,right?-35:-145)); }
       } else if (s.Layout=="Motorway route") { a.Add(Text(s.Route,100,208,490,2,"Route")); a.Add(Symbol("Motorway",655,180,280,280)); }
       else if (s.Layout=="Roundabout diagram") { need("Ahead destinations",s.Destinations,2,65,45,890,.85f); a.Add(Text(s.Route,65,255,890,.9f,"Route")); need("Left destinations",s.Exit,2,50,605,314,.52f); a.Add(Text(s.ExitRoute,50,750,314,.6f,"Route")); need("Right destinations",s.RightDestinations,2,660,605,314,.52f); a.Add(Text(s.RightRoute,660,750,314,.6f,"Route")); a.Add(Symbol("Roundabout diagram",100,420,824,824)); }

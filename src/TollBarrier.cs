@@ -13,6 +13,7 @@ namespace KerbinHighways
         internal readonly int Side, Lane;
         internal readonly float Low, High, Z;
         readonly GameObject pivot;
+        readonly Transform root;
         readonly Collider[] colliders;
         readonly bool authored;
         readonly Material material;
@@ -41,7 +42,7 @@ namespace KerbinHighways
         }
         internal TollBarrier(Transform parent, int side, int lane, int lanes, float half)
         {
-            Side = side; Lane = lane;
+            Side = side; Lane = lane; root = parent;
             Vector2 s = Span(lane, lanes, half);
             Low = s.x; High = s.y; Z = side < 0 ? 74f : 66f;
             float width = High - Low;
@@ -88,7 +89,7 @@ namespace KerbinHighways
         /// </summary>
         bool Occupied()
         {
-            Transform reference = pivot.transform.parent;
+            Transform reference = root;
             foreach (Vessel v in FlightGlobals.VesselsLoaded ?? new List<Vessel>())
             {
                 if (v == null || v.gameObject == null || Vector3.Distance(v.transform.position, reference.position) > 400f) continue;
@@ -121,7 +122,7 @@ namespace KerbinHighways
                 Vessel vessel = FlightGlobals.ActiveVessel != null && FlightGlobals.ActiveVessel.id == Permit.Vessel ? FlightGlobals.ActiveVessel :
                     FlightGlobals.VesselsLoaded?.FirstOrDefault(v => v != null && v.id == Permit.Vessel);
                 if (vessel == null || vessel.gameObject == null) Permit.Reset();
-                else Permit.Observe(pivot.transform.parent.InverseTransformPoint(vessel.transform.position).z, Side);
+                else Permit.Observe(root.InverseTransformPoint(vessel.transform.position).z, Side);
             }
             bool want = ShouldOpen(!free, Permit);
             // A barrier that should close stays open while something is inside it, and closes on a
@@ -135,8 +136,9 @@ namespace KerbinHighways
             // Open means colliders disabled and the pivot sunk 1.25 below ground; closed means
             // solid colliders at 0.05.
             foreach (Collider collider in colliders) { collider.isTrigger = false; collider.enabled = !value; }
-            pivot.transform.localRotation = Quaternion.identity;
-            pivot.transform.localPosition = new Vector3(Side * Low, value ? -1.25f : 0.05f, Z);
+            // Set in the plaza's space, which a model's barrier may sit below.
+            pivot.transform.rotation = root.rotation;
+            pivot.transform.position = root.TransformPoint(new Vector3(Side * Low, value ? -1.25f : 0.05f, Z));
         }
         internal void Dispose()
         {

@@ -11,7 +11,7 @@ namespace KerbinHighways {
         }
         internal static bool Ready(bool flight,bool restoring,bool map,bool loaded,bool packed,
             bool sphereAlive,bool sphereActive,bool target,bool editing) {
-            return flight && !restoring && !map && loaded && sphereAlive && sphereActive && target
+            return flight && !restoring && !map && loaded && !packed && sphereAlive && sphereActive && target
                 && !editing;
         }
         internal static bool Usable(double distanceSquared,double range) {

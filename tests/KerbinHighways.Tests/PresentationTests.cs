@@ -129,6 +129,19 @@ namespace KerbinHighways.Tests
             Run("vessel move -10000 0");
             Until(() => !grey.enabled, "ribbon hidden once covered");
             Remove(uuid);
+            // A kink fixer's ribbon is keyed by its placement: once moved, only the new ribbon's bytes stay in the budget.
+            string kink = Place("kink", "D3M / KinkFixer");
+            Run("set Move (m) 1");
+            Run("vessel move 10000 0");
+            Func<GameObject> ribbon = () => GameObject.Find("KH_DistantRoads_VisualOnly")?.transform.Find("KH_DistantRoad_" + kink)?.gameObject;
+            Func<long> budget = () => (long)typeof(DistantRoads).GetField("bytes", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(HostFixture.Find<DistantRoads>());
+            Until(() => ribbon() != null, "kink ribbon shown");
+            GameObject first = ribbon(); long one = budget();
+            Run("click Back");
+            Until(() => ribbon() != null && ribbon() != first, "moved kink ribbon shown");
+            Assert.Equal(one, budget());
+            Run("vessel move -10000 0");
+            Remove(kink);
         }
 
         [Fact]
@@ -300,6 +313,8 @@ namespace KerbinHighways.Tests
         {
             Assert.Equal(new[] { false, true, false, false }, new[] { 999.0 * 999, 1001.0 * 1001, double.NaN, double.PositiveInfinity }.Select(VisibilityRecovery.AnchorNeedsMove));
             Assert.Equal(99, VisibilityRecovery.AnchorAltitude(new Vector3d(0, 600100, 0), 600000), 6);
+            // Recovery waits while the vessel is packed.
+            Assert.Equal(new[] { true, false }, new[] { false, true }.Select(packed => VisibilityRecovery.Ready(true, false, false, true, packed, true, true, true, false)));
             bool exists = true, spawned = true; var calls = new List<string>();
             Func<bool> run = () => VisibilityRecovery.EnsureModel(() => exists, () => spawned, v => { spawned = v; calls.Add("spawned=" + v); }, () => calls.Add("scale"), () => calls.Add("build"));
             Assert.False(run());
