@@ -147,12 +147,12 @@ namespace KerbinHighways
     {
         sealed class Part { internal MeshFilter Filter; internal MeshCollider Collider; internal Mesh Original, Owned; }
         readonly List<Part> parts = new List<Part>();
-        string definition;
+        string definitionId;
 
         internal void Apply(KinkProfile profile, string id)
         {
             // A new definition id puts the original meshes back before new copies are made.
-            if (definition != id) { Release(); definition = id; }
+            if (definitionId != id) { Release(); definitionId = id; }
             if (parts.Count == 0)
             {
                 foreach (MeshFilter filter in GetComponentsInChildren<MeshFilter>(true))
@@ -194,7 +194,7 @@ namespace KerbinHighways
                 if (part.Collider != null && part.Collider.sharedMesh == part.Owned) part.Collider.sharedMesh = part.Original;
                 if (part.Owned != null) Destroy(part.Owned);
             }
-            parts.Clear(); definition = null;
+            parts.Clear(); definitionId = null;
         }
         public void OnDestroy() { Release(); }
     }

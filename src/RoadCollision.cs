@@ -191,12 +191,12 @@ namespace KerbinHighways
                 // A mesh is skipped when it has neither a collider nor a verge material, or when
                 // it is neither pavement nor a deck.
                 if (live == null && verge == null || !pavement && !required) continue;
-                bool enabledFlag = live != null && (enabled.TryGetValue(live, out bool wasEnabled) ? wasEnabled : live.enabled);
+                bool colliderEnabled = live != null && (enabled.TryGetValue(live, out bool wasEnabled) ? wasEnabled : live.enabled);
                 bool generatedCollider = false;
                 Mesh mesh = live != null ? live.sharedMesh : filter.sharedMesh; if (mesh == null) continue;
                 // Points are stored in this object's local space, so later sampling and clipping
                 // do not depend on child transforms.
-                parts.Add(new Part { Collider = live, Original = mesh, Enabled = enabledFlag, Created = generatedCollider, Points = mesh.vertices.Select(v => ToRoot(filter.transform, v)).ToArray(), Indices = mesh.triangles, Verge = verge, SurfaceMaterial = verge ?? asphalt, Pavement = pavement });
+                parts.Add(new Part { Collider = live, Original = mesh, Enabled = colliderEnabled, Created = generatedCollider, Points = mesh.vertices.Select(v => ToRoot(filter.transform, v)).ToArray(), Indices = mesh.triangles, Verge = verge, SurfaceMaterial = verge ?? asphalt, Pavement = pavement });
             }
         }
 

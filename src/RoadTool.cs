@@ -63,8 +63,8 @@ namespace KerbinHighways
         }
         internal static Type BuildAdapter(Assembly assembly)
         {
-            Type zero=assembly.GetType("BurstPQS.BatchPQSMod`1",true);
-            Type baseType=zero.MakeGenericType(typeof(RoadCuttingDecal));
+            Type genericType=assembly.GetType("BurstPQS.BatchPQSMod`1",true);
+            Type baseType=genericType.MakeGenericType(typeof(RoadCuttingDecal));
             ConstructorInfo baseCtor=baseType.GetConstructor(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic,null,new[]{typeof(RoadCuttingDecal)},null);
             MethodInfo baseSetup=baseType.GetMethod("OnSetup",Type.EmptyTypes),register=assembly.GetType("BurstPQS.BatchPQSMod",true).GetMethod("RegisterBatchPQSMod",new[]{typeof(Type),typeof(Type)});
             // Each reflected member is checked before any type is emitted, so a changed BurstPQS
@@ -80,7 +80,7 @@ namespace KerbinHighways
             // call the base constructor taking a RoadCuttingDecal.
             g.Emit(OpCodes.Ldarg_0);g.Emit(OpCodes.Ldarg_1);g.Emit(OpCodes.Call,baseCtor);g.Emit(OpCodes.Ret);
             // Family together with FamANDAssem sets the protected-internal access bits; the
-            // override must keep access compatible with the base OnSetup, which is checked below
+            // override must keep access compatible with the base OnSetup, which is checked above
             // to be virtual and not final.
             MethodBuilder setup=builder.DefineMethod("OnSetup",MethodAttributes.Family|MethodAttributes.FamANDAssem|MethodAttributes.Virtual|MethodAttributes.HideBySig,typeof(void),Type.EmptyTypes);
             // The override is an empty body, so the base OnSetup does not run for this adapter.
@@ -145,8 +145,8 @@ namespace KerbinHighways
             foreach(ConfigNode c in n.GetNodes("CONNECTOR"))d.Connectors.Add(new Connector{Name=c.GetValue("name"),Profile=c.GetValue("profile"),Position=Numbers.V(c.GetValue("position")),Direction=Numbers.V(c.GetValue("direction")),Up=Numbers.V(c.GetValue("up")??"0,1,0"),HalfWidth=Numbers.D(c.GetValue("halfWidth"),d.HalfWidth)});
             foreach(Connector c in d.Connectors)
             {
-                // Connectors about 13.95 wide (within 0.02) get their D3M profiles renamed to the
-                // matching D3 profiles, so they join D3 pieces.
+                // Connectors with a half width of about 13.95 (within 0.02) get their D3M profiles
+                // renamed to the matching D3 profiles, so they join D3 pieces.
                 if(Math.Abs(c.HalfWidth-13.95)<.02)
                 {
                     if(c.Profile=="D3M")c.Profile="D3";

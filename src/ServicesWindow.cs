@@ -12,7 +12,7 @@ namespace KerbinHighways
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public sealed class ServicesWindow : MonoBehaviour
     {
-        private readonly GuiInputBlocker inputBlocker = new GuiInputBlocker(19760220, "KerbinServicesUI");
+        private readonly GuiInputBlocker inputBlocker = new GuiInputBlocker(19760220, LockName);
         private const string LockName = "KerbinServicesUI";
         private Rect window = new Rect(845, 95, 350, 290);
         private bool available, visible, uiHidden;

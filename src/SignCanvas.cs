@@ -80,16 +80,16 @@ namespace KerbinHighways
             // another therefore cuts a hole, which is how the motorway paths leave gaps. The rows
             // are clamped to the canvas.
             int y0 = Math.Max(0, (int)Math.Floor(all.Min(p => p.y)));
-            for (int y1 = Math.Min(Height - 1, (int)Math.Ceiling(all.Max(p => p.y))), Y = y0; Y <= y1; Y++)
+            for (int y1 = Math.Min(Height - 1, (int)Math.Ceiling(all.Max(p => p.y))), y = y0; y <= y1; y++)
             {
                 var xs = new List<float>();
                 foreach (var v in contours)
                     for (int i = 0, j = v.Length - 1; i < v.Length; j = i++)
-                        if (v[i].y > Y != v[j].y > Y) xs.Add(v[i].x + (Y - v[i].y) * (v[j].x - v[i].x) / (v[j].y - v[i].y));
+                        if (v[i].y > y != v[j].y > y) xs.Add(v[i].x + (y - v[i].y) * (v[j].x - v[i].x) / (v[j].y - v[i].y));
                 xs.Sort();
                 // Sorted crossings are filled in pairs, from inside to outside. An odd crossing
                 // left over at the end is ignored.
-                for (int i = 0; i + 1 < xs.Count; i += 2) Rect((int)xs[i], Y, (int)(xs[i + 1] - xs[i]) + 1, 1, c);
+                for (int i = 0; i + 1 < xs.Count; i += 2) Rect((int)xs[i], y, (int)(xs[i + 1] - xs[i]) + 1, 1, c);
             }
         }
         private void RoundRect(int x, int y, int w, int h, int radius, Color32 c)
@@ -145,7 +145,7 @@ namespace KerbinHighways
             for (int l = 0; l < lines.Length; l++)
             {
                 string line = lines[l];
-                float width = 0f, ink = 0f;
+                float width = 0f, inkEdge = 0f;
                 bool known = true;
                 foreach (char c in line)
                 {
@@ -158,11 +158,11 @@ namespace KerbinHighways
                     }
                     // Ink can stick out past the advance of the last glyph. The layout width is
                     // therefore the larger of the advance sum and the furthest ink edge.
-                    ink = Math.Max(ink, width + g.InkRight * scale);
+                    inkEdge = Math.Max(inkEdge, width + g.InkRight * scale);
                     width += g.Advance * scale;
                 }
                 if (!known) continue;
-                float layoutWidth = Math.Max(width, ink);
+                float layoutWidth = Math.Max(width, inkEdge);
                 // Lines are 110 units apart and each takes 144 units of height, all times scale.
                 // For example, at scale 1 the second line (l = 1) needs 254 units of height. The
                 // 0.01 allows for float rounding.
@@ -271,7 +271,7 @@ namespace KerbinHighways
             else if (name == "Bend right") { S(e,410,850,410,650,75,ink); S(e,410,650,570,580,75,ink); A(e,570,580,640,580,60,ink); }
             else if (name == "Crossroads") { S(e,500,850,500,390,90,ink); S(e,345,650,655,650,70,ink); }
             else if (name == "T junction") { S(e,500,850,500,600,90,ink); S(e,380,600,620,600,80,ink); }
-            else if (name == "Roundabout warning") for (int i = 0; i < 3; i++) { Vector2 ctr = P(e,500,690); float rr = 155*k; double a0 = (i*120-105)*Math.PI/180, a1 = (i*120-20)*Math.PI/180; var arcOuter = new List<Vector2>(); for(int s2=0;s2<=24;s2++){double a=a0+(a1-a0)*s2/24;arcOuter.Add(ctr+new Vector2((float)Math.Cos(a),(float)Math.Sin(a))*(rr+30*k));} for(int s2=24;s2>=0;s2--){double a=a0+(a1-a0)*s2/24;arcOuter.Add(ctr+new Vector2((float)Math.Cos(a),(float)Math.Sin(a))*(rr-30*k));} Poly(arcOuter, ink); Vector2 head=ctr+new Vector2((float)Math.Cos(a1),(float)Math.Sin(a1))*rr; Vector2 u=new Vector2(-(float)Math.Sin(a1),(float)Math.Cos(a1)),v=new Vector2((float)Math.Cos(a1),(float)Math.Sin(a1)); Poly(new[]{head+u*65*k, head-u*25*k+v*65*k, head-u*25*k-v*65*k}, ink); }
+            else if (name == "Roundabout warning") for (int i = 0; i < 3; i++) { Vector2 ctr = P(e,500,690); float rr = 155*k; double a0 = (i*120-105)*Math.PI/180, a1 = (i*120-20)*Math.PI/180; var arc = new List<Vector2>(); for(int j=0;j<=24;j++){double a=a0+(a1-a0)*j/24;arc.Add(ctr+new Vector2((float)Math.Cos(a),(float)Math.Sin(a))*(rr+30*k));} for(int j=24;j>=0;j--){double a=a0+(a1-a0)*j/24;arc.Add(ctr+new Vector2((float)Math.Cos(a),(float)Math.Sin(a))*(rr-30*k));} Poly(arc, ink); Vector2 head=ctr+new Vector2((float)Math.Cos(a1),(float)Math.Sin(a1))*rr; Vector2 u=new Vector2(-(float)Math.Sin(a1),(float)Math.Cos(a1)),v=new Vector2((float)Math.Cos(a1),(float)Math.Sin(a1)); Poly(new[]{head+u*65*k, head-u*25*k+v*65*k, head-u*25*k-v*65*k}, ink); }
             else if (name == "Steep hill") Poly(e, new[] { 260f,855f, 690f,855f, 690f,690f }, ink);
             else if (name == "Low bridge") { S(e,350,830,350,700,60,ink); S(e,650,830,650,700,60,ink); S(e,350,700,500,550,60,ink); S(e,500,550,650,700,60,ink); A(e,500,690,500,800,60,ink); }
             else if (name == "Roundabout diagram") { D(e,500,600,170,ink); D(e,500,600,105,background); Poly(e,new[]{467f,980f,533f,980f,533f,750f,467f,750f},ink); A(e,500,430,500,25,65,ink); A(e,330,600,25,600,65,ink); A(e,670,600,975,600,65,ink); }
@@ -294,7 +294,7 @@ namespace KerbinHighways
             Action<float,float,float,float,float,Color32> line = (x,y,u,v,w,col)=>Line(p(x,y),p(u,v),w*k,col);
             Action<float,float,float,float,float,Color32> arrow = (x,y,u,v,w,col)=>Arrow(p(x,y),p(u,v),w*k,col);
             Action<float,float,float,Color32> disc = (x,y,r,col)=>Circle(p(x,y).x,p(x,y).y,r*k,col);
-            Action<float,float,float,float,Color32> rect = (x,y,w,h,col)=>
+            Action<float,float,float,float,Color32> vehicle = (x,y,w,h,col)=>
             {
                 // Vehicle silhouette: a six-point body with two wheel discs at 85% of the height.
                 poly(new[]{x,y+h*.35f,x+w*.15f,y,x+w*.8f,y,x+w,y+h*.35f,x+w,y+h*.85f,x,y+h*.85f},col);
@@ -315,13 +315,13 @@ namespace KerbinHighways
             }
             if(n=="Double bend left"||n=="Double bend right")
             {
-                bool rg=n.EndsWith("right");float a=rg?420:580,b=rg?580:420;
+                bool right=n.EndsWith("right");float a=right?420:580,b=right?580:420;
                 line(a,850,a,760,72,ink);line(a,760,b,650,72,ink);line(b,650,b,545,72,ink);arrow(b,545,a,450,65,ink);return true;
             }
             if(n=="Road narrows left"||n=="Road narrows right"||n=="Road narrows both sides")
             {
-                bool l=n!="Road narrows right",rr=n!="Road narrows left";
-                line(350,860,350,720,65,ink);line(350,720,l?445:350,560,65,ink);line(650,860,650,720,65,ink);line(650,720,rr?555:650,560,65,ink);return true;
+                bool left=n!="Road narrows right",right=n!="Road narrows left";
+                line(350,860,350,720,65,ink);line(350,720,left?445:350,560,65,ink);line(650,860,650,720,65,ink);line(650,720,right?555:650,560,65,ink);return true;
             }
             if(n=="Two-way traffic")
             {
@@ -331,7 +331,7 @@ namespace KerbinHighways
             {
                 poly(new float[]{430,440,570,440,570,875,430,875},ink);disc(500,515,48,Red);disc(500,655,48,new Color32(245,180,20,255));disc(500,795,48,new Color32(0,130,70,255));return true;
             }
-            if(n=="Queues ahead"){rect(365,475,270,90,ink);rect(325,635,350,95,ink);rect(280,795,440,100,ink);return true;}
+            if(n=="Queues ahead"){vehicle(365,475,270,90,ink);vehicle(325,635,350,95,ink);vehicle(280,795,440,100,ink);return true;}
             if(n=="Crosswinds")
             {
                 line(345,870,345,540,45,ink);poly(new float[]{345,540,700,640,700,740,345,690},ink);
@@ -341,7 +341,7 @@ namespace KerbinHighways
             {
                 poly(new float[]{490,420,535,420,555,610,735,735,735,780,555,715,550,825,610,870,610,900,500,875,390,900,390,870,450,825,445,715,265,780,265,735,465,610},ink);return true;
             }
-            if(n=="No overtaking"){rect(190,340,260,320,Red);rect(550,340,260,320,Black);return true;}
+            if(n=="No overtaking"){vehicle(190,340,260,320,Red);vehicle(550,340,260,320,Black);return true;}
             if(n=="No left turn"||n=="No right turn")
             {
                 line(500,790,500,460,85,ink);arrow(500,460,n=="No left turn"?250:750,460,100,ink);poly(new float[]{185,250,250,185,815,750,750,815},Red);return true;
@@ -356,7 +356,7 @@ namespace KerbinHighways
             }
             if(n=="No motor vehicles")
             {
-                rect(300,230,400,240,ink);disc(330,680,85,ink);disc(670,680,85,ink);line(330,680,500,550,35,ink);line(500,550,670,680,35,ink);line(430,570,600,570,35,ink);return true;
+                vehicle(300,230,400,240,ink);disc(330,680,85,ink);disc(670,680,85,ink);line(330,680,500,550,35,ink);line(500,550,670,680,35,ink);line(430,570,600,570,35,ink);return true;
             }
             if(n=="Goods vehicles prohibited")
             {
@@ -419,7 +419,7 @@ namespace KerbinHighways
                     // keeping its aspect ratio, and then centred.
                     float scale = Math.Min(944f / flag.Width, (c.Height - 80f) / flag.Height);
                     int width = (int)(flag.Width * scale), height = (int)(flag.Height * scale);
-                    int left = (1024 - width) / 2, bottom = (c.Height - height) / 2;
+                    int left = (c.Width - width) / 2, bottom = (c.Height - height) / 2;
                     for (int y = 0; y < height; y++) for (int x = 0; x < width; x++)
                         c.Pixel(x + left, y + bottom, flag.Pixels[(flag.Height - 1 - (int)(y / scale)) * flag.Width + (int)(x / scale)]);
                 }
@@ -454,15 +454,15 @@ namespace KerbinHighways
                         float r = e.Angle * (float)Math.PI / 180f;
                         Vector2 d = new Vector2((float)Math.Cos(r), (float)Math.Sin(r));
                         Vector2 ctr = new Vector2(e.X + e.Width / 2f, e.Y + e.Height / 2f);
-                        // Half is the distance from the centre along d to the element's edge. An
-                        // axis that is nearly zero is left out so there is no divide by zero. The
-                        // arrow spans 80% of that distance.
-                        float half = Math.Min(Math.Abs(d.x) > 0.001 ? e.Width / Math.Abs(d.x) : float.MaxValue,
+                        // Chord is the length of the line through the centre along d, from edge to
+                        // edge. An axis that is nearly zero is left out so there is no divide by
+                        // zero. The arrow spans 80% of that length.
+                        float chord = Math.Min(Math.Abs(d.x) > 0.001 ? e.Width / Math.Abs(d.x) : float.MaxValue,
                                               Math.Abs(d.y) > 0.001 ? e.Height / Math.Abs(d.y) : float.MaxValue);
-                        // The arrow width is capped at 40% of the shorter side and at 22% of half,
+                        // The arrow width is capped at 40% of the shorter side and at 22% of chord,
                         // so the head stays inside the box.
-                        float wid = Math.Min(Math.Min(e.Width, e.Height) * .4f, half * .22f);
-                        c.Arrow(ctr - d * half * .4f, ctr + d * half * .4f, wid, c.Colour(e.Style));
+                        float wid = Math.Min(Math.Min(e.Width, e.Height) * .4f, chord * .22f);
+                        c.Arrow(ctr - d * chord * .4f, ctr + d * chord * .4f, wid, c.Colour(e.Style));
                     }
                     else
                         errors.Add("Unknown sign element: " + e.Kind);

@@ -67,7 +67,7 @@ namespace KerbinHighways {
     /// Height grows by line count: 144 units for the first line, 110 for each further line, times
     /// size. Two lines at .75 give ceil(254*.75)=191. Null text becomes empty.
     /// </summary>
-    internal static SignElement Text(string value,int x,int y,int width,float size=1,string kind="Text",string align="Left",string style="Ink") { var e=new SignElement(){Kind=kind,Text=value??"",X=x,Y=y,Width=width,Height=(int)Math.Ceiling((144+110*((value??"").Split('\n').Length-1))*size),Size=size,Align=align,Style=style}; return e; }
+    internal static SignElement Text(string value,int x,int y,int width,float size=1,string kind="Text",string align="Left",string style="Ink") { return new SignElement(){Kind=kind,Text=value??"",X=x,Y=y,Width=width,Height=(int)Math.Ceiling((144+110*((value??"").Split('\n').Length-1))*size),Size=size,Align=align,Style=style}; }
     internal static SignElement Symbol(string name,int x,int y,int w,int h,string style="Ink") { return new SignElement(){Kind="Symbol",Text=name,X=x,Y=y,Width=w,Height=h,Style=style}; }
     internal static SignElement Arrow(int x,int y,int w,int h,int angle=-90) { return new SignElement(){Kind="Arrow",X=x,Y=y,Width=w,Height=h,Angle=angle}; }
     internal static SignElement Panel(int x,int y,int w,int h,string style) { return new SignElement(){Kind="Panel",X=x,Y=y,Width=w,Height=h,Style=style}; }
@@ -124,7 +124,7 @@ namespace KerbinHighways {
     /// and converting would lose text silently. Layout is set last, so a throw leaves the sign
     /// unchanged.
     /// </summary>
-    internal static void MakeFreeform(RoadState s) { if (s.Layout=="Freeform") return; var errors=new List<string>(); var rich=Elements(s,errors); if(errors.Count>0) throw new InvalidOperationException(String.Join("\n",errors)); s.SignElements.Clear(); s.SignElements.AddRange(rich); s.Layout="Freeform"; }
+    internal static void MakeFreeform(RoadState s) { if (s.Layout=="Freeform") return; var errors=new List<string>(); var elements=Elements(s,errors); if(errors.Count>0) throw new InvalidOperationException(String.Join("\n",errors)); s.SignElements.Clear(); s.SignElements.AddRange(elements); s.Layout="Freeform"; }
   }
 
 }

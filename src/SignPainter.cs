@@ -109,7 +109,7 @@ namespace KerbinHighways
             // Width is the larger of the pen advance and the furthest ink edge, so a final glyph
             // whose ink overhangs its advance still counts.
             if (Math.Max(x, measuredInk) > field.Width) { errors.Add(field.Label + " exceeds its fixed-size area. Shorten this text."); return; }
-            float start = field.X; x = start;
+            x = field.X;
             foreach (char c in field.Text)
             {
                 var glyph = atlas.Glyphs[c];

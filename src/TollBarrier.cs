@@ -28,9 +28,9 @@ namespace KerbinHighways
         {
             // Lanes are 7 units wide, centred 5.5 + 7·lane out; e.g. lane 1 of 3 spans 9..16. The
             // first lane starts at 0.22, and the last lane extends to half.
-            float first = lane == 0 ? 0.22f : 5.5f + 7f * lane - 3.5f;
-            float second = lane == lanes - 1 ? half : 5.5f + 7f * lane + 3.5f;
-            return new Vector2(first, second);
+            float low = lane == 0 ? 0.22f : 5.5f + 7f * lane - 3.5f;
+            float high = lane == lanes - 1 ? half : 5.5f + 7f * lane + 3.5f;
+            return new Vector2(low, high);
         }
         internal static bool InApproach(Vector3 p, int side, float low, float high)
         {
