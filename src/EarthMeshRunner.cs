@@ -222,7 +222,7 @@ namespace KerbinHighways
             // restored meshes too, otherwise an unchanged road would appear twice after the sibling roots swap.
             root.transform.localPosition = applied != null ? applied.transform.localPosition :
                 (Vector3)(all[0].A.normalized * all[0].HeightA);
-            // Workers produce vertices relative to this anchor. Each mesh is placed at item.Origin
+            // Workers produce vertices relative to this anchor. Each mesh is placed at geometry.Origin
             // - rootAnchor, so moving a road root under applied keeps its world position only if
             // both roots share the same local position.
             var rootAnchor = (Vector3d)root.transform.localPosition;
@@ -323,23 +323,23 @@ namespace KerbinHighways
                 items.Sort((a, b) => priorities[a].CompareTo(priorities[b]));
 
                 const int fillsPerRenderYield = 32;
-                roadIndex = 0;
-                while (roadIndex < items.Count)
+                int itemIndex = 0;
+                while (itemIndex < items.Count)
                 {
                     // GetPixels32 refuses background work, but independent read-only objects can be gathered
                     // first.
                     var batch = new FillAppearanceBatch();
-                    int last = roadIndex;
+                    int last = itemIndex;
                     // A batch holds at most 32 fills and stops early once the batch reports Full.
                     // Concrete fills take no colour sample.
-                    while (last < items.Count && last - roadIndex < fillsPerRenderYield && !batch.Full)
+                    while (last < items.Count && last - itemIndex < fillsPerRenderYield && !batch.Full)
                     {
                         var candidate = items[last++];
-                        var item = candidate.Fill.Geometry;
-                        if (!item.Concrete)
+                        var geometry = candidate.Fill.Geometry;
+                        if (!geometry.Concrete)
                         {
                             phaseTimer.Restart();
-                            candidate.Appearance = batch.Capture(body, item.Origin + item.Vertices[item.TopFaces[0]]);
+                            candidate.Appearance = batch.Capture(body, geometry.Origin + geometry.Vertices[geometry.TopFaces[0]]);
                             captureMs += phaseTimer.Elapsed.TotalMilliseconds;
                         }
                         yield return meshCount;
@@ -354,15 +354,15 @@ namespace KerbinHighways
                         appearanceWork.GetAwaiter().GetResult();
                         colourMs += batch.SearchMilliseconds;
                     }
-                    for (int index = roadIndex; index < last; index++)
+                    for (int index = itemIndex; index < last; index++)
                     {
                         Status = $"Restoring fill meshes {index + 1} / {items.Count}; geometry loaded from cache where available";
                         var entry = items[index];
                         var fill = entry.Fill;
-                        var item = fill.Geometry;
-                        var anchor = item.Origin;
+                        var geometry = fill.Geometry;
+                        var anchor = geometry.Origin;
                         var localOrigin = anchor - rootAnchor;
-                        var sampleSurface = anchor + item.Vertices[item.TopFaces[0]];
+                        var sampleSurface = anchor + geometry.Vertices[geometry.TopFaces[0]];
 
                         phaseTimer.Restart();
                         var mesh = new GameObject("KHEmbankment_" + meshCount++);
@@ -385,7 +385,7 @@ namespace KerbinHighways
                         // only when it is still current; a stale or missing sample is taken again
                         // from the nearby terrain, and the run fails if that terrain is not
                         // loaded.
-                        if (item.Concrete) owner.Material = FoundationMaterial.Create();
+                        if (geometry.Concrete) owner.Material = FoundationMaterial.Create();
                         else if (entry.Appearance.Valid && entry.Appearance.Current)
                             owner.Material = StaticGroundMaterial.Create(entry.Appearance.Texture, entry.Appearance.Ground);
                         else
@@ -413,11 +413,11 @@ namespace KerbinHighways
                         unity.uv2 = vertexFlags;
                         // Triangles are set before normals, tangents and bounds. Bounds are set
                         // from the worker result, so Unity does not recompute them here.
-                        unity.SetTriangles(item.Triangles, 0, false);
+                        unity.SetTriangles(geometry.Triangles, 0, false);
                         unity.normals = fill.Normals;
                         unity.tangents = fill.Tangents;
                         unity.bounds = fill.Bounds;
-                        owner.TopFaces = item.TopFaces.ToArray();
+                        owner.TopFaces = geometry.TopFaces.ToArray();
                         mesh.AddComponent<MeshFilter>().sharedMesh = unity;
                         var display = mesh.AddComponent<MeshRenderer>();
                         display.sharedMaterial = owner.Material;
@@ -437,7 +437,7 @@ namespace KerbinHighways
                     }
                     terrainScans += batch.TerrainScans;
                     batch.Release();
-                    roadIndex = last;
+                    itemIndex = last;
                 }
 
                 var cuttingTiles = new List<CuttingTile>();
@@ -494,7 +494,7 @@ namespace KerbinHighways
                 Physics.SyncTransforms();
                 int fillHits = 0, fillProbes = 0;
                 // At most 16 owners are checked, spread evenly: with 100 owners the step is
-                // ceil(100/16)=7, which picks indices 0, 7, …, 105 cut down to 16 items.
+                // ceil(100/16)=7, which picks the 15 indices 0, 7, …, 98.
                 foreach (var owner in updatedOwners.Where((item, index) =>
                     index % Math.Max(1, (int)Math.Ceiling(updatedOwners.Count / 16d)) == 0).Take(16))
                 {
@@ -545,7 +545,7 @@ namespace KerbinHighways
                     var normal = centre.normalized;
                     var along = (segment.B - segment.A).normalized;
                     var across = Vector3d.Cross(normal, along).normalized;
-                    // Three probes per segment: the centreline and 80% of half the width... each
+                    // Three probes per segment: the centreline and 80% of the half-width to each
                     // side, scaled by the width at the segment's middle.
                     foreach (var fraction in new[] { -0.8, 0, 0.8 })
                     {

@@ -101,9 +101,9 @@ namespace KerbinHighways
             // unchanged.
             foreach (int across in new[] { -1, 0, 1 })
             {
-                double y = Natural((s.A + lateralA * widthA * across).normalized);
-                double g = Natural((s.B + lateralB * widthB * across).normalized);
-                if (!EarthProfile.WithinLimits(y, s.HeightA) || !EarthProfile.WithinLimits(g, s.HeightB))
+                double naturalA = Natural((s.A + lateralA * widthA * across).normalized);
+                double naturalB = Natural((s.B + lateralB * widthB * across).normalized);
+                if (!EarthProfile.WithinLimits(naturalA, s.HeightA) || !EarthProfile.WithinLimits(naturalB, s.HeightB))
                     throw new InvalidOperationException("Cutting exceeds 500 m or fill exceeds 100 m. Adjust the road height or use a bridge.");
             }
             if (includeFormation)
@@ -146,12 +146,12 @@ namespace KerbinHighways
         {
             Vector3d radial = (end ? s.B : s.A);
             double width = (end ? s.EndWidth : s.Width) * Math.Cos(end ? s.BankB : s.BankA);
-            Vector3d lateralRaw = s.B - s.A, vertical = radial.normalized;
+            Vector3d along = s.B - s.A, vertical = radial.normalized;
             // Projecting out the vertical gives a horizontal along-road axis at this end; the
             // cross product then gives the horizontal lateral axis.
-            lateralRaw -= vertical * Vector3d.Dot(lateralRaw, vertical); lateralRaw = lateralRaw.normalized;
-            Vector3d lateral = Vector3d.Cross(vertical, lateralRaw).normalized;
-            Vector3d outward = lateralRaw * (end ? 1 : -1);
+            along -= vertical * Vector3d.Dot(along, vertical); along = along.normalized;
+            Vector3d lateral = Vector3d.Cross(vertical, along).normalized;
+            Vector3d outward = along * (end ? 1 : -1);
             // This makes strips about 5 m wide across the full 2 * width, with at least 2 strips.
             int across = Math.Max(2, (int)Math.Ceiling(2 * width / 5));
             for (int i = 0; i < across; i++)
@@ -177,7 +177,7 @@ namespace KerbinHighways
         {
             // This gives 502 samples at 2 m spacing, reaching 1002 m, which matches
             // EarthProfile.MaximumInfluence.
-            int rows = (int)Math.Ceiling((double)501 / 1);
+            int rows = 501;
             Vector3[] sampled = new Vector3[(rows + 1) * 2]; double[] deltas = new double[sampled.Length]; bool[] active = new bool[rows + 1];
             int first = rows + 1, last = -1;
             for (int a = 0; a <= rows; a++)
@@ -210,13 +210,13 @@ namespace KerbinHighways
             // One inactive row is kept on each side so the faces run down to the ground instead of
             // stopping short.
             first = Math.Max(0, first - 1); last = Math.Min(rows, last + 1);
-            int shared = vertices.Count;
+            int firstVertex = vertices.Count;
             // Each strip adds its own copy of its vertices, so vertexDeltas stays index-aligned
             // with vertices for AddFace.
             for (int i = first * 2; i <= last * 2 + 1; i++) { vertices.Add(sampled[i]); vertexDeltas.Add(deltas[i]); }
             for (int a = first; a < last; a++)
             {
-                int baseIndex = shared + (a - first) * 2;
+                int baseIndex = firstVertex + (a - first) * 2;
                 AddFace(baseIndex, baseIndex + 1, baseIndex + 2, end); AddFace(baseIndex + 1, baseIndex + 3, baseIndex + 2, end);
             }
         }

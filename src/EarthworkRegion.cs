@@ -33,14 +33,14 @@ namespace KerbinHighways
                 min = new Vector3d(Math.Min(min.x, point.x), Math.Min(min.y, point.y), Math.Min(min.z, point.z));
                 max = new Vector3d(Math.Max(max.x, point.x), Math.Max(max.y, point.y), Math.Max(max.z, point.z));
             }
-            var value = new Vector3d(margin, margin, margin);
-            return new EarthworkRegion { Min = min - value, Max = max + value };
+            var margins = new Vector3d(margin, margin, margin);
+            return new EarthworkRegion { Min = min - margins, Max = max + margins };
         }
         internal static EarthworkRegion Road(EarthSegment[] road)
         {
             // The margin is the widest segment end plus 1006 m, so a change reaches well beyond
             // the road surface itself.
-            return Points(road.SelectMany(s => new[] { s.A, s.B }), road.Max(s => Math.Max(s.Width, s.EndWidth)) + 1002 + 4);
+            return Points(road.SelectMany(s => new[] { s.A, s.B }), road.Max(s => Math.Max(s.Width, s.EndWidth)) + EarthProfile.MaximumInfluence + 4);
         }
         internal static EarthworkRegion Mesh(CuttingRefinement.Input input)
         {

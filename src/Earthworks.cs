@@ -148,10 +148,10 @@ internal sealed class EarthworkField
         // its highest is more than 500 m below it, which matches the per-segment cut and fill
         // limits.
         var lower = node.MinHeight-e.Padding*node.MaxSlope; var upper = node.MaxHeight;
-        if (lower > e.Natural+100+.01 || upper < e.Natural-500-.01) return;
+        if (lower > e.Natural+EarthProfile.MaximumFill+.01 || upper < e.Natural-EarthProfile.MaximumCut-.01) return;
         // Allowed is the larger of the cut and fill depth actually needed (capped at 500 m and 100
         // m); it widens the search, since each meter of depth spreads the slope 2 m sideways.
-        var allowed = Math.Max(Math.Min(500,Math.Max(0,e.Natural-lower)),Math.Min(100,Math.Max(0,upper-e.Natural)));
+        var allowed = Math.Max(Math.Min(EarthProfile.MaximumCut,Math.Max(0,e.Natural-lower)),Math.Min(EarthProfile.MaximumFill,Math.Max(0,upper-e.Natural)));
         var reach = node.Width+2*allowed+e.Padding+2.5; if (DistanceSquared(e.Point,node) > reach*reach) return;
         if (node.Count > 0) { for (var k = node.Start; k < node.Start+node.Count; k++) Evaluate(order[k], ref e); return; }
         Visit(node.Left, ref e); Visit(node.Right, ref e);
@@ -170,7 +170,7 @@ internal sealed class EarthworkField
     private void Evaluate(int id, ref Evaluation e)
     {
         var s = Segments[id]; var d = derived[id];
-        var reach = Math.Max(s.EndWidth, s.Width)+1002+e.Padding;
+        var reach = Math.Max(s.EndWidth, s.Width)+EarthProfile.MaximumInfluence+e.Padding;
         if (Math.Abs(e.Point.x-s.A.x) > Math.Abs(s.B.x-s.A.x)+reach || Math.Abs(e.Point.y-s.A.y) > Math.Abs(s.B.y-s.A.y)+reach ||
             Math.Abs(e.Point.z-s.A.z) > Math.Abs(s.B.z-s.A.z)+reach) return;
         var axis = d.Axis;
@@ -191,35 +191,35 @@ internal sealed class EarthworkField
         var edgeDistance = Math.Max(0,distance-e.Padding);
         var lengthSlopeForMesh = e.Padding > 0 || bank != 0 ? (s.HeightB-s.HeightA)/d.Length : 0.0;
         var crossSlopeForMesh = 0.0;
-        var natural = s.HeightA + (s.HeightB-s.HeightA)*t;
+        var level = s.HeightA + (s.HeightB-s.HeightA)*t;
         if (bank != 0)
         {
             crossSlopeForMesh = Math.Tan(bank)*Math.Sqrt(1+lengthSlopeForMesh*lengthSlopeForMesh);
             var side = Vector3d.Dot(e.Point-(s.A+axis*t),d.Across);
             // The side offset is clamped to the half-edge, so the bank keeps its edge height
             // beyond the road surface.
-            natural += Math.Max(-halfEdge,Math.Min(halfEdge,side))*crossSlopeForMesh;
+            level += Math.Max(-halfEdge,Math.Min(halfEdge,side))*crossSlopeForMesh;
         }
-        var formation = natural;
-        if (!EarthProfile.WithinLimits(e.Natural,natural)) return;
+        var formation = level;
+        if (!EarthProfile.WithinLimits(e.Natural,level)) return;
         if (e.Padding > 0)
         {
             // With mesh padding the formation is lowered by the worst slope across the padding,
             // but never more than 500 m below the ground.
-            natural = Math.Max(e.Natural-500,natural-(Math.Abs(lengthSlopeForMesh)+Math.Abs(crossSlopeForMesh))*e.Padding);
+            level = Math.Max(e.Natural-EarthProfile.MaximumCut,level-(Math.Abs(lengthSlopeForMesh)+Math.Abs(crossSlopeForMesh))*e.Padding);
         }
         // A point is dropped once it lies farther beyond the edge than twice the height difference
         // plus 2 m.
-        if (Math.Max(0,edgeDistance-halfEdge) > Math.Abs(natural-e.Natural)*2+2) return;
-        if (e.Padding > 0 && distance <= halfEdge+e.Padding && natural < e.Natural && (natural < e.MeshFloor || natural == e.MeshFloor && id < e.MeshOwner)) { e.MeshFloor = natural; e.MeshConcrete = s.Concrete; e.MeshOwner = id; }
+        if (Math.Max(0,edgeDistance-halfEdge) > Math.Abs(level-e.Natural)*2+2) return;
+        if (e.Padding > 0 && distance <= halfEdge+e.Padding && level < e.Natural && (level < e.MeshFloor || level == e.MeshFloor && id < e.MeshOwner)) { e.MeshFloor = level; e.MeshConcrete = s.Concrete; e.MeshOwner = id; }
         // Cut-only segments can only lower the target; they never compete for the nearest-road
         // target and never raise the ground.
-        if (s.CutOnly) { var cut = EarthProfile.Height(e.Natural,natural,edgeDistance,halfEdge); if (cut < e.Natural && (cut < e.CutLimit || cut == e.CutLimit && id < e.CutOwner)) { e.CutLimit = cut; e.CutConcrete = s.Concrete; e.CutOwner = id; } return; }
+        if (s.CutOnly) { var cut = EarthProfile.Height(e.Natural,level,edgeDistance,halfEdge); if (cut < e.Natural && (cut < e.CutLimit || cut == e.CutLimit && id < e.CutOwner)) { e.CutLimit = cut; e.CutConcrete = s.Concrete; e.CutOwner = id; } return; }
         var edge = Math.Max(0,distance-halfEdge); var relative = distance/Math.Max(.01,halfEdge);
         // Priority order: the nearest edge first, then the relative position within the width,
         // then the higher formation, then the lower id.
         if (edge < e.BestEdge || edge == e.BestEdge && (relative < e.BestRelative || relative == e.BestRelative && (formation > e.BestFormation || formation == e.BestFormation && id < e.TargetOwner)))
-        { e.BestEdge = edge; e.BestRelative = relative; e.BestFormation = formation; e.Target = EarthProfile.Height(e.Natural,natural,edgeDistance,halfEdge); e.TargetConcrete = s.Concrete; e.TargetOwner = id; }
+        { e.BestEdge = edge; e.BestRelative = relative; e.BestFormation = formation; e.Target = EarthProfile.Height(e.Natural,level,edgeDistance,halfEdge); e.TargetConcrete = s.Concrete; e.TargetOwner = id; }
     }
     internal double Height(Vector3d point, double natural, double meshPadding = 0)
     {
@@ -294,12 +294,12 @@ internal sealed class PreparedFill
     internal PreparedFill Rebase(Vector3d oldAnchor, Vector3d anchor, CancellationToken cancel)
     {
         cancel.ThrowIfCancellationRequested();
-        var oldOriginToOldAnchor = Geometry.Origin-oldAnchor;
-        var oldOriginToAnchor = Geometry.Origin-anchor;
+        var originFromOldAnchor = Geometry.Origin-oldAnchor;
+        var originFromAnchor = Geometry.Origin-anchor;
         // The fractional part lost when the offset is rounded to float; vertices need rebuilding
         // only when this rounding changes between the two anchors.
-        var anchorRoundingOffset = oldOriginToAnchor-(Vector3d)(Vector3)oldOriginToAnchor;
-        var currentRoundingOffset = oldOriginToOldAnchor-(Vector3d)(Vector3)oldOriginToOldAnchor;
+        var anchorRoundingOffset = originFromAnchor-(Vector3d)(Vector3)originFromAnchor;
+        var currentRoundingOffset = originFromOldAnchor-(Vector3d)(Vector3)originFromOldAnchor;
         if (anchorRoundingOffset == currentRoundingOffset) return this;
         // Normals and tangents do not depend on position, so the copy shares those arrays with
         // this fill.
@@ -334,9 +334,9 @@ internal sealed class EarthworkJobs
             if (cache != null) { result.Roads[i] = cache.Build(roads[i], anchor, cancel, force); return; }
             // The first segment's start point, raised to its height, seeds the geometry build;
             // roads[i] must therefore hold at least one segment.
-            var history = roads[i][0].A.normalized * roads[i][0].HeightA;
+            var origin = roads[i][0].A.normalized * roads[i][0].HeightA;
             var fills = new List<PreparedFill>();
-            foreach (var section in EmbankmentGeometry.Build(roads[i], history)) { cancel.ThrowIfCancellationRequested(); fills.Add(PreparedFill.Build(section, anchor, cancel)); }
+            foreach (var section in EmbankmentGeometry.Build(roads[i], origin)) { cancel.ThrowIfCancellationRequested(); fills.Add(PreparedFill.Build(section, anchor, cancel)); }
             result.Roads[i] = fills.ToArray();
         });
         result.Milliseconds = timer.ElapsedMilliseconds;

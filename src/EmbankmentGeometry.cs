@@ -65,9 +65,9 @@ namespace KerbinHighways
         internal static IEnumerable<EmbankmentGeometry> Build(EarthSegment[] input, Vector3d origin)
         {
             var source = new List<EarthSegment>();
-            foreach (var value in input)
-                if (!value.CutOnly && (value.B - value.A).sqrMagnitude >= .01)
-                    source.Add(value);
+            foreach (var segment in input)
+                if (!segment.CutOnly && (segment.B - segment.A).sqrMagnitude >= .01)
+                    source.Add(segment);
             bool firstChunk = true;
             for (int first = 0; first < source.Count; ) {
                 int last = first;

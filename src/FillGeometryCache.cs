@@ -111,19 +111,19 @@ namespace KerbinHighways
         /// Copies the array only when some fill actually changes on rebasing, so the cached array
         /// itself is never modified.
         /// </summary>
-        private static PreparedFill[] Frame(PreparedFill[] result, Vector3d origin, Vector3d anchor,
+        private static PreparedFill[] Frame(PreparedFill[] fills, Vector3d origin, Vector3d anchor,
             CancellationToken cancel)
         {
-            if (origin == anchor) return result;
+            if (origin == anchor) return fills;
             PreparedFill[] copy = null;
-            for (int i = 0; i < result.Length; i++)
+            for (int i = 0; i < fills.Length; i++)
             {
-                PreparedFill next = result[i].Rebase(origin, anchor, cancel);
-                if (copy == null && !ReferenceEquals(next, result[i]))
-                    copy = (PreparedFill[])result.Clone();
+                PreparedFill next = fills[i].Rebase(origin, anchor, cancel);
+                if (copy == null && !ReferenceEquals(next, fills[i]))
+                    copy = (PreparedFill[])fills.Clone();
                 if (copy != null) copy[i] = next;
             }
-            return copy ?? result;
+            return copy ?? fills;
         }
         private PreparedFill[] Read(string key, CancellationToken cancel)
         {
