@@ -37,7 +37,7 @@ min=new Vector3d(Math.Min(min.x,s.x),Math.Min(min.y,s.y),Math.Min(min.z,s.z));ma
 Vector3d pad=Vector3d.one*4;region=new EarthworkRegion{Min=min-pad,Max=max+pad};
 // Segments are queried with the unpadded bounds, while the region returned to callers is 4 units
 // larger on every axis.
-EarthSegment[] local=field.Query(new EarthworkRegion{Min=min,Max=max},1006.0);w.Write(local.Length);foreach(EarthSegment r in local){V(w,r.A);V(w,r.B);w.Write(r.HeightA);w.Write(r.HeightB);w.Write(r.Width);w.Write(r.EndWidth);w.Write(r.BankA);w.Write(r.BankB);w.Write(r.RoundStart);w.Write(r.RoundEnd);w.Write(r.CutOnly);w.Write(r.Concrete);}
+EarthSegment[] local=field.Query(new EarthworkRegion{Min=min,Max=max},EarthworkField.EffectMargin+EarthworkField.RefinementMargin);w.Write(local.Length);foreach(EarthSegment r in local){V(w,r.A);V(w,r.B);w.Write(r.HeightA);w.Write(r.HeightB);w.Write(r.Width);w.Write(r.EndWidth);w.Write(r.BankA);w.Write(r.BankB);w.Write(r.RoundStart);w.Write(r.RoundEnd);w.Write(r.CutOnly);w.Write(r.Concrete);}
 // The key is the SHA-256 of everything written above. GetBuffer may be longer than the data, so
 // only stream.Length bytes are hashed. Any change to the mesh, the frame, the nearby segments or
 // the two version strings gives a new key.
@@ -67,7 +67,7 @@ private void Remember(string key,CuttingRefinement.Output value){long size=Size(
 Entry fresh=new Entry{Value=value,Bytes=size,Node=lru.AddFirst(key)};entries.Add(key,fresh);bytes+=size;
 // The new entry sits at the head of the list, so eviction removes older entries until the cache
 // holds at most 128 MiB and 1024 entries.
-while((bytes>MemoryLimit||entries.Count>1024)&&lru.Last!=null){Entry remove=entries[lru.Last.Value];entries.Remove(lru.Last.Value);lru.RemoveLast();bytes-=remove.Bytes;}}}
+while((bytes>MemoryLimit||entries.Count>1024)&&lru.Last!=null){Entry evicted=entries[lru.Last.Value];entries.Remove(lru.Last.Value);lru.RemoveLast();bytes-=evicted.Bytes;}}}
 internal bool TryGet(string key,out CuttingRefinement.Output value)
 {if(retired){value=null;return false;}
 lock(gate){Entry found;if(entries.TryGetValue(key,out found)){lru.Remove(found.Node);lru.AddFirst(found.Node);value=found.Value;Interlocked.Increment(ref Hits);return true;}}

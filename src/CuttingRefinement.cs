@@ -92,14 +92,14 @@ namespace KerbinHighways
                 EarthSegment road = candidate.Road;
                 // A triangle whose highest vertex is below the road's lowest point cannot be cut
                 // by that road.
-                double grade = height - candidate.Minimum;
-                if (grade <= 0) continue;
+                double depth = height - candidate.Minimum;
+                if (depth <= 0) continue;
                 Vector3d axis = candidate.Axis;
                 double t = Math.Max(0.0, Math.Min(1.0, Vector3d.Dot(centre - road.A, axis) / Math.Max(0.01, candidate.LengthSquared)));
                 // Reach is width + 2 * depth (depth capped at 500) + two edge lengths + 2. Width
                 // 10 and depth 3 give 10 + 6 + 8 + 2 = 26.
-                double nearest = candidate.Width + 2 * Math.Min(500, grade) + 2 * EdgeLength + 2;
-                if ((centre - road.A - axis * t).sqrMagnitude > (nearest + radius) * (nearest + radius)) continue;
+                double reach = candidate.Width + 2 * Math.Min(EarthProfile.MaximumCut, depth) + 2 * EdgeLength + 2;
+                if ((centre - road.A - axis * t).sqrMagnitude > (reach + radius) * (reach + radius)) continue;
                 if (result == null) result = new List<Candidate>();
                 result.Add(candidate);
             }
@@ -133,7 +133,7 @@ namespace KerbinHighways
             if (candidates.Length == 0) { leaves.Add(new Triangle(a, b, c)); return; }
             Vector3d p = ((vertices[a].Direction + vertices[b].Direction + vertices[c].Direction).normalized) * input.Radius;
             double margin = Math.Sqrt(longest);
-            double localMinimum = 8d;
+            double localMinimum = FlatEarthworkEdgeLength;
             foreach (var candidate in candidates)
             {
                 EarthSegment road = candidate.Road;
@@ -207,10 +207,10 @@ namespace KerbinHighways
             if (progress != null) progress("measuring triangle clearance (" + (indices.Count / 3) + " triangles)");
             for (int i = 0; i < indices.Count; i += 3)
             { int a = indices[i], b = indices[i + 1], c = indices[i + 2]; double longest = Math.Max((vertices[a].Point - vertices[b].Point).magnitude, Math.Max((vertices[b].Point - vertices[c].Point).magnitude, (vertices[c].Point - vertices[a].Point).magnitude)); longest = Math.Min(CuttingRefinement.EdgeLength, longest); sourceLength[a] = Math.Max(sourceLength[a], longest); sourceLength[b] = Math.Max(sourceLength[b], longest); sourceLength[c] = Math.Max(sourceLength[c], longest); }
-            // Cross products give the reciprocal basis. Dividing by the determinant exlen maps the
+            // Cross products give the reciprocal basis. Dividing by the determinant maps the
             // world offset back into the possibly non-orthogonal frame.
             Vector3d ex = Vector3d.Cross(input.Y, input.Z), ey = Vector3d.Cross(input.Z, input.X), ez = Vector3d.Cross(input.X, input.Y);
-            double exlen = Vector3d.Dot(input.X, ex);
+            double determinant = Vector3d.Dot(input.X, ex);
             if (progress != null) progress("lowering terrain (" + n + " vertices)");
             for (int i = 0; i < n; i++)
             {
@@ -224,7 +224,7 @@ namespace KerbinHighways
                 moved[i] = height - surface > 0.001;
                 if (moved[i]) output.Lowered++;
                 Vector3d d = up * surface - input.Origin;
-                output.Vertices[i] = new Vector3((float)(Vector3d.Dot(d, ex) / exlen), (float)(Vector3d.Dot(d, ey) / exlen), (float)(Vector3d.Dot(d, ez) / exlen));
+                output.Vertices[i] = new Vector3((float)(Vector3d.Dot(d, ex) / determinant), (float)(Vector3d.Dot(d, ey) / determinant), (float)(Vector3d.Dot(d, ez) / determinant));
                 output.Normals[i] = v.Normal; output.Tangents[i] = v.Tangent; output.Colours[i] = v.Colour;
                 output.UV[0][i] = v.U0; output.UV[1][i] = v.U1; output.UV[2][i] = v.U2; output.UV[3][i] = v.U3;
             }

@@ -16,7 +16,7 @@ namespace KerbinHighways
         internal readonly float[] Heights=new float[Resolution*Resolution],Alpha=new float[Resolution*Resolution];
         internal Vector3d ProbeDirection;internal double ProbeNatural,ProbeTarget,MaxDepth;
         internal Vector3d Direction(int x,int y)
-        { double u=(-1+2.0*x/136)*136/BodyRadius,v=(-1+2.0*y/136)*136/BodyRadius;
+        { double u=(-1+2.0*x/136)*Radius/BodyRadius,v=(-1+2.0*y/136)*Radius/BodyRadius;
           // The clamp to zero keeps Sqrt real when u²+v² exceeds one.
           return (XAxis*u+Centre.normalized*Math.Sqrt(Math.Max(0,1-u*u-v*v))+ZAxis*v).normalized; }
         internal MapSO.HeightAlpha Sample(double u,double v)

@@ -104,9 +104,9 @@ namespace KerbinHighways
                 if (!modifier.gameObject.activeInHierarchy)
                 {
                     // Restore only this owner, and only beneath an active parent.
-                    bool rootCandidate = modifier.transform.parent != null
+                    bool parentActive = modifier.transform.parent != null
                         && modifier.transform.parent.gameObject.activeInHierarchy;
-                    if (!rootCandidate) continue;
+                    if (!parentActive) continue;
                     modifier.gameObject.SetActive(true);
                 }
                 if (modifier.Meshes == null)
@@ -153,16 +153,16 @@ namespace KerbinHighways
         /// </summary>
         internal static IEnumerable<int> Sample(CuttingTile tile, EarthworkField field, Func<Vector3d, double> natural)
         {
-            for (int y = 0; y < 137; y++)
+            for (int y = 0; y < CuttingTile.Resolution; y++)
             {
-                for (int x = 0; x < 137; x++)
+                for (int x = 0; x < CuttingTile.Resolution; x++)
                 {
                     Vector3d direction = tile.Direction(x, y);
                     double n = natural(direction);
                     // The field can only lower the terrain. A target above the natural height is
                     // clamped back to the natural height.
                     double target = Math.Min(n, field.Height(direction * tile.BodyRadius, n));
-                    int index = y * 137 + x;
+                    int index = y * CuttingTile.Resolution + x;
                     tile.Heights[index] = (float)(target - tile.BodyRadius);
                     // Differences of 5 mm or less are treated as uncut, which keeps rounding noise
                     // from marking the whole tile.
@@ -240,7 +240,7 @@ namespace KerbinHighways
                     instance.Longitude = Math.Atan2(sampleTile.Centre.z, sampleTile.Centre.x) * 180 / Math.PI;
                     // 136 metres matches the 137-sample grid at one sample per metre, giving
                     // samples 0 to 136.
-                    instance.Radius = 136;
+                    instance.Radius = CuttingTile.Radius;
                     instance.HeightMapName = owner.Wrapper.Name;
                     instance.ColorMapName = "None";
                     instance.UseAbsolut = true;
@@ -261,9 +261,9 @@ namespace KerbinHighways
                         // horizontal placement error counts. An error above 0.25 m aborts the
                         // whole replacement.
                         Vector3d targetLocal = sampleTile.Centre.normalized * body.Radius;
-                        Vector3d om = (Vector3d)modifier.position;
-                        om = om.normalized * body.Radius - targetLocal;
-                        double errorMetres = om.magnitude;
+                        Vector3d offset = (Vector3d)modifier.position;
+                        offset = offset.normalized * body.Radius - targetLocal;
+                        double errorMetres = offset.magnitude;
                         if (errorMetres > 0.25)
                             throw new InvalidOperationException("KK cutting placement differs from its sampled map by " + errorMetres.ToString("F2") + " m.");
                     }
@@ -342,8 +342,8 @@ namespace KerbinHighways
             {
                 if ((object)item.Instance != null)
                 {
-                    PQSMod boundsOwner = KKAdapter.Member(item.Instance, "mapDecal") as PQSMod;
-                    if (boundsOwner != null) boundsOwner.modEnabled = false;
+                    PQSMod decal = KKAdapter.Member(item.Instance, "mapDecal") as PQSMod;
+                    if (decal != null) decal.modEnabled = false;
                     RemoveInstance.Invoke(null, new object[] { item.Instance });
                     GameObject go = KKAdapter.Member(item.Instance, "gameObject") as GameObject;
                     if (go != null) { go.SetActive(false); UnityEngine.Object.Destroy(go); }

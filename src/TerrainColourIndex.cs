@@ -106,14 +106,14 @@ namespace KerbinHighways
                 // Boxes are padded by 1e-5 of the largest absolute coordinate plus 0.001, so float
                 // rounding cannot exclude a face lying on the box edge. For coordinates near
                 // 600000 the padding is about 6.001.
-                Vector3 scale = Max(new Vector3(Math.Abs(lower.x), Math.Abs(lower.y), Math.Abs(lower.z)),
+                Vector3 padding = Max(new Vector3(Math.Abs(lower.x), Math.Abs(lower.y), Math.Abs(lower.z)),
                     new Vector3(Math.Abs(upper.x), Math.Abs(upper.y), Math.Abs(upper.z))) * 1e-5f +
                     new Vector3(0.001f, 0.001f, 0.001f);
                 list.Add(new Face
                 {
                     Offset = i,
-                    Min = lower - scale,
-                    Max = upper + scale,
+                    Min = lower - padding,
+                    Max = upper + padding,
                     Centre = lower * 0.5f + upper * 0.5f
                 });
             }
@@ -167,13 +167,13 @@ namespace KerbinHighways
         {
             int left = start;
             int right = start + count - 1;
-            int rejected = 0;
+            int rounds = 0;
             while (left < right)
             {
                 cancel.ThrowIfCancellationRequested();
                 // After 33 rounds without converging, the remaining range is fully sorted instead,
                 // which bounds the worst case.
-                if (rejected++ > 32)
+                if (rounds++ > 32)
                 {
                     Array.Sort(faces, left, right - left + 1, comparer);
                     return;

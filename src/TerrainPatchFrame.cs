@@ -64,12 +64,12 @@ namespace KerbinHighways
                 commonAncestor = parent(commonAncestor);
             }
             // Each source-chain entry holds the pose from source into that node's space.
-            Pose destinationToAncestor = commonAncestor == null ? sourceAccumulated : sourceChain[commonAncestor];
+            Pose pose = commonAncestor == null ? sourceAccumulated : sourceChain[commonAncestor];
             for (int i = path.Count - 1; i >= 0; i--)
             {
-                destinationToAncestor = Inverse(destinationToAncestor, local(path[i]));
+                pose = Inverse(pose, local(path[i]));
             }
-            return destinationToAncestor;
+            return pose;
         }
 
         static Pose Forward(Pose inner, Pose outer)
