@@ -428,7 +428,8 @@ namespace KerbinHighways
             {
                 if (field.FieldType == typeof(string))
                     node.AddValue(field.Name, "b64:" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes((string)field.GetValue(this) ?? "")));
-            }                node.AddValue("FlagMode", FlagMode);
+            }
+            node.AddValue("FlagMode", FlagMode);
             node.AddValue("Dirty", Dirty);
             node.AddValue("TollEnabled", TollEnabled); node.AddValue("TollCost", Numbers.S(TollCost));
             foreach (KeyValuePair<string, string> item in TollTickets)

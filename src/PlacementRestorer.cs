@@ -89,9 +89,9 @@ namespace KerbinHighways
             // Runs over every saved road, not just restored ones, so anchors of untouched roads
             // are rebased too.
             int rebased = 0;
-            foreach (RoadState restoredState in roads.Values)
+            foreach (RoadState state in roads.Values)
             {
-                StaticInstance road = API.getStaticInstanceByUUID(restoredState.Uuid);
+                StaticInstance road = API.getStaticInstanceByUUID(state.Uuid);
                 if (road != null && KKAdapter.ReanchorPrivateGroup(road, KKAdapter.Member(road, "groupCenter") as GroupCenter))
                     rebased++;
             }

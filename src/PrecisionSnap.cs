@@ -142,8 +142,8 @@ namespace KerbinHighways
                 if (temporary == null) throw new InvalidOperationException("Could not create the precision placement frame.");
 
                 KKAdapter.MoveToGroup(source, temporary);
-                RoadFrame staticFrame = RoadFrame.From(targetTransform.localRotation);
-                RoadFrame rotation = RoadFrame.Match(staticFrame, start, end);
+                RoadFrame targetFrame = RoadFrame.From(targetTransform.localRotation);
+                RoadFrame rotation = RoadFrame.Match(targetFrame, start, end);
                 t.localRotation = UnityEngine.Quaternion.LookRotation((UnityEngine.Vector3)rotation.Z, (UnityEngine.Vector3)rotation.Y);
                 // KK LOAD's rotation setter writes localEulerAngles to this
                 // object, not its non-normalized quaternion. An exact 180 can
@@ -152,7 +152,7 @@ namespace KerbinHighways
                 // Frame is rebuilt from the stored rotation, not the computed one, so position
                 // uses what Unity actually kept.
                 RoadFrame roadFrame = RoadFrame.From(t.localRotation);
-                t.localPosition = (UnityEngine.Vector3)Position(targetTransform.localPosition, staticFrame, end, roadFrame, start);
+                t.localPosition = (UnityEngine.Vector3)Position(targetTransform.localPosition, targetFrame, end, roadFrame, start);
                 // A zero local position is nudged by 0.1 mm, which stays inside either tolerance.
                 if (t.localPosition == UnityEngine.Vector3.zero)
                     t.localPosition = new UnityEngine.Vector3(0.0001f, 0f, 0f);

@@ -1048,7 +1048,7 @@ namespace KerbinHighways
             GUILayout.BeginHorizontal();
             // 1024 is the bitmap width the sign canvas uses throughout. A 400-wide element is
             // centred at X = 312.
-            if (GUILayout.Button("Centre horizontally")) { current.X = (1024 - current.Width) / 2; changed = true; }
+            if (GUILayout.Button("Centre horizontally")) { current.X = (SignPainter.Width - current.Width) / 2; changed = true; }
             if (GUILayout.Button("Centre vertically")) { current.Y = (SignDesign.Height(signDraft) - current.Height) / 2; changed = true; }
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
@@ -1089,7 +1089,7 @@ namespace KerbinHighways
             if (preview == null) return false;
             // The canvas is 320 px wide and its height follows the board height on a 1024-wide
             // bitmap. A 512-high board gives a 160 px canvas.
-            float width = 320, height = width * SignDesign.Height(signDraft) / 1024f;
+            float width = 320, height = width * SignDesign.Height(signDraft) / SignPainter.Width;
             Rect canvas = GUILayoutUtility.GetRect(width, height, GUILayout.Width(width), GUILayout.Height(height));
             GUI.DrawTexture(canvas, preview, ScaleMode.StretchToFill);
             if (signDraft.Layout != "Freeform" || signDraft.FlagMode) return false;
@@ -1100,7 +1100,7 @@ namespace KerbinHighways
             if (elements.Count > 0)
             {
                 SignElement active = elements[signElement];
-                float scale = width / 1024f;
+                float scale = width / SignPainter.Width;
                 Rect marker = new Rect(canvas.x + active.X * scale, canvas.y + active.Y * scale,
                     active.Width * scale, active.Height * scale);
                 Color oldColour = GUI.color; GUI.color = Color.yellow;
@@ -1113,11 +1113,11 @@ namespace KerbinHighways
             Event evt = Event.current;
             if (evt.type == EventType.MouseDown && evt.button == 0 && canvas.Contains(evt.mousePosition))
             {
-                float bitmapX = (evt.mousePosition.x - canvas.x) * 1024f / width;
+                float bitmapX = (evt.mousePosition.x - canvas.x) * SignPainter.Width / width;
                 // Both axes are divided by the canvas width, not its height. The canvas keeps the
                 // bitmap's aspect ratio, so one bitmap pixel is 1024/320 = 3.2 for every screen
                 // pixel on each axis.
-                float bitmapY = (evt.mousePosition.y - canvas.y) * 1024f / width;
+                float bitmapY = (evt.mousePosition.y - canvas.y) * SignPainter.Width / width;
                 // The list runs from back to front, so it is searched in reverse to pick the
                 // element drawn on top under the pointer.
                 for (int i = elements.Count - 1; i >= 0; i--)
@@ -1132,8 +1132,8 @@ namespace KerbinHighways
             if (evt.type == EventType.MouseUp) dragSign = false;
             if (evt.type != EventType.MouseDrag || !dragSign || elements.Count == 0) return false;
             SignElement moved = elements[signElement];
-            moved.X += (int)Math.Round(evt.delta.x * 1024f / width);
-            moved.Y += (int)Math.Round(evt.delta.y * 1024f / width);
+            moved.X += (int)Math.Round(evt.delta.x * SignPainter.Width / width);
+            moved.Y += (int)Math.Round(evt.delta.y * SignPainter.Width / width);
             evt.Use(); return true;
         }
 

@@ -42,8 +42,8 @@ namespace KerbinHighways {
         }
         public void OnMouseDown() {
             if (GuiInputBlocker.PointerBlocked) return;
-            var point = Pick();
-            if (point != null) KerbalKonstructs.API.OnStaticClicked?.Invoke(point);
+            var picked = Pick();
+            if (picked != null) KerbalKonstructs.API.OnStaticClicked?.Invoke(picked);
         }
         public void OnMouseEnter() => Hover();
         public void OnMouseOver() => Hover();
