@@ -18,17 +18,16 @@ namespace KerbinHighways
             Vector3d centre = end ? g.B : g.A;
             double width = end ? g.WidthB : g.WidthA;
             double bank = end ? g.BankB : g.BankA;
-            var position = centre;
             var tangent = ((Vector3d)g.B - g.A).normalized;
-            // The up hint is the position lifted 600000 along world up, normalised, so the cross
+            // The up hint is the centre lifted 600000 along world up, normalised, so the cross
             // product with the tangent gives a sideways vector across the road rather than along
             // it.
-            var up = Vector3d.Cross((position + Vector3d.up * 600000d).normalized, tangent).normalized;
-            var novel = Vector3d.Cross(tangent, up).normalized;
+            var side = Vector3d.Cross((centre + Vector3d.up * 600000d).normalized, tangent).normalized;
+            var normal = Vector3d.Cross(tangent, side).normalized;
             // Rotates the sideways vector about the tangent by the bank angle in radians; with
             // bank 0 the edges sit level on either side of the centre.
-            up = up * Math.Cos(bank) + novel * Math.Sin(bank);
-            return new Edge { Left = position - up * width, Right = position + up * width, Centre = position };
+            side = side * Math.Cos(bank) + normal * Math.Sin(bank);
+            return new Edge { Left = centre - side * width, Right = centre + side * width, Centre = centre };
         }
 
         /// <summary>
@@ -136,42 +135,42 @@ namespace KerbinHighways
             // 1).
             for (int start = 0; start < guides.Count;)
             {
-                var segment = EdgeAt(guides[start], false);
+                var first = EdgeAt(guides[start], false);
                 int end = start;
                 var last = EdgeAt(guides[end], true);
                 while (end + 1 < guides.Count)
                 {
                     var next = guides[end + 1];
-                    var left = guides[end];
-                    if ((next.A - left.B).sqrMagnitude > 1E-4 ||
-                        Math.Abs(next.WidthA - left.WidthB) > 0.01d ||
-                        Math.Abs(next.BankA - left.BankB) > 1E-4d) break;
+                    var current = guides[end];
+                    if ((next.A - current.B).sqrMagnitude > 1E-4 ||
+                        Math.Abs(next.WidthA - current.WidthB) > 0.01d ||
+                        Math.Abs(next.BankA - current.BankB) > 1E-4d) break;
                     var candidateEdge = EdgeAt(next, true);
-                    if ((candidateEdge.Centre - segment.Centre).sqrMagnitude > 500d * 500d) break;
+                    if ((candidateEdge.Centre - first.Centre).sqrMagnitude > 500d * 500d) break;
                     bool fits = true;
                     for (int i = start; i <= end && fits; i++)
                     {
                         var e = EdgeAt(guides[i], true);
-                        fits = Error(e.Left, segment.Left, candidateEdge.Left) <= 1d &&
-                               Error(e.Right, segment.Right, candidateEdge.Right) <= 1d;
+                        fits = Error(e.Left, first.Left, candidateEdge.Left) <= 1d &&
+                               Error(e.Right, first.Right, candidateEdge.Right) <= 1d;
                     }
                     if (!fits) break;
                     end++;
                     last = candidateEdge;
                 }
 
-                double pathLength = (last.Centre - segment.Centre).magnitude;
+                double pathLength = (last.Centre - first.Centre).magnitude;
                 // A chunk is closed before the next quad once it would pass 2000 m of ribbon
                 // length, reaches 4096 vertices, or the quad starts more than 2000 m (4000000
                 // squared) from the chunk origin, which keeps float vertices close to their pivot.
                 if (distance + pathLength > 2000d || vertices.Count >= 4096 ||
-                    (vertices.Count > 0 && (segment.Centre - origin).sqrMagnitude > 4000000d)) finish();
+                    (vertices.Count > 0 && (first.Centre - origin).sqrMagnitude > 4000000d)) finish();
                 // Vertices are stored relative to the first quad's start; finish later re-centres
                 // them on the bounding-box middle, so Origin plus the local vertices gives back
                 // the same points.
-                if (vertices.Count == 0) origin = segment.Centre;
+                if (vertices.Count == 0) origin = first.Centre;
                 int offset = vertices.Count;
-                foreach (var p in new[] { segment.Left, segment.Right, last.Left, last.Right })
+                foreach (var p in new[] { first.Left, first.Right, last.Left, last.Right })
                 {
                     var v = p - origin;
                     vertices.Add(v);
@@ -356,11 +355,11 @@ namespace KerbinHighways
                     bytes += added; entry.Bytes = added;
                 }
                 if (entry.Data == null || entry.Ready) continue;
-                var data2 = entry.Data[entry.Meshes.Count];
+                var chunk = entry.Data[entry.Meshes.Count];
                 var mesh = new Mesh { name = "KH distant road ribbon" };
                 try
                 {
-                    mesh.vertices = data2.Vertices; mesh.triangles = data2.Triangles;
+                    mesh.vertices = chunk.Vertices; mesh.triangles = chunk.Triangles;
                     mesh.RecalculateBounds(); mesh.UploadMeshData(true);
                     entry.Meshes.Add(mesh);
                 }
@@ -491,7 +490,7 @@ namespace KerbinHighways
                 piece.Positioned = true;
             }
 
-            bool model = RoadVisibility.ModelReady(instance);
+            bool modelReady = RoadVisibility.ModelReady(instance);
             bool visible = false;
             var presentation = instance.gameObject.GetComponent<RoadPresentation>();
             int renderMask = presentation != null && presentation.RenderMask != 0
@@ -507,7 +506,7 @@ namespace KerbinHighways
                 // A chunk is shown only if it is not already covered by a nearby camera (checked
                 // only while the real model is ready), it is at least 0.1 pixels wide at its
                 // nearest edge, and it is above the horizon from the focus.
-                bool show = (!model || !Covered(transform.TransformPoint(geometry.Origin),
+                bool show = (!modelReady || !Covered(transform.TransformPoint(geometry.Origin),
                             mappedRadius, renderMask, piece.Renderers[i].enabled)) &&
                     DistantRoadPolicy.Pixels(geometry.HalfWidth * placementScale,
                         Math.Max(0d, chunkDistance - mappedRadius), camera.fieldOfView,

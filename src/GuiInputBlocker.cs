@@ -173,14 +173,14 @@ namespace KerbinHighways
                 if (harmonyType == null || methodType == null || CameraMethod == null) return;
                 MethodInfo filter = typeof(GuiInputBlocker).GetMethod("AllowWorldPointer",
                     BindingFlags.Static | BindingFlags.NonPublic);
-                object method = Activator.CreateInstance(methodType, filter);
+                object prefix = Activator.CreateInstance(methodType, filter);
                 object harmony = Activator.CreateInstance(harmonyType, "KerbinHighways.GUIInput");
                 MethodInfo patch = harmonyType.GetMethod("Patch", new[] { typeof(MethodBase),
                     methodType, methodType, methodType, methodType });
                 // The blocker method is passed as the prefix; the postfix, transpiler and
                 // finalizer slots stay null.
-                patch.Invoke(harmony, new object[] { CameraMethod, method, null, null, null });
-                if (ClickMethod != null) patch.Invoke(harmony, new object[] { ClickMethod, method, null, null, null });
+                patch.Invoke(harmony, new object[] { CameraMethod, prefix, null, null, null });
+                if (ClickMethod != null) patch.Invoke(harmony, new object[] { ClickMethod, prefix, null, null, null });
                 Debug.Log("[KerbinHighways] KK camera scroll/drag and world-click guards enabled.");
             }
             catch (Exception exception) { Debug.LogWarning("[KerbinHighways] Optional KK camera guard: " + exception.GetBaseException().Message); }

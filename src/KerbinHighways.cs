@@ -145,8 +145,8 @@ namespace KerbinHighways
             Vector3 local = this.transform.InverseTransformPoint(camera);
             // Squared distance from the camera to the nearest point of the group's local bounds,
             // converted back to world space; DetailPolicy.Far receives it squared.
-            float distance = (camera - this.transform.TransformPoint(group.Bounds.ClosestPoint(local))).sqrMagnitude;
-            bool far = intact && !forceNear && DetailPolicy.Far(group.Far, distance);
+            float distanceSquared = (camera - this.transform.TransformPoint(group.Bounds.ClosestPoint(local))).sqrMagnitude;
+            bool far = intact && !forceNear && DetailPolicy.Far(group.Far, distanceSquared);
             if (!far)
             {
                 group.Near();

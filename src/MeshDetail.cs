@@ -42,15 +42,15 @@ namespace KerbinHighways
             // Layout: a 4-vertex end cap, 16 vertices (four side quads) for each segment, then a
             // 4-vertex end cap, every quad drawn as two triangles. 40 vertices means two segments.
             if (count < 40 || (count - 8) % 16 != 0 || s.Triangles.Length != count / 4 * 6) return null;
-            int middle = (count - 8) / 16;
+            int segments = (count - 8) / 16;
             int[] pattern = new int[6];
             for (int i = 0; i < 6; i++) pattern[i] = s.Triangles[i];
             if (!QuadPattern(pattern)) return null;
             for (int face = 0; face < count / 4; face++)
                 for (int i = 0; i < 6; i++) if (s.Triangles[face * 6 + i] != face * 4 + pattern[i]) return null;
 
-            Vector3[][] rings = new Vector3[middle + 1][];
-            for (int ring = 0; ring < middle; ring++)
+            Vector3[][] rings = new Vector3[segments + 1][];
+            for (int ring = 0; ring < segments; ring++)
             {
                 Vector3[] left = new Vector3[4], right = new Vector3[4];
                 for (int v = 0; v < 4; v++)
@@ -72,7 +72,7 @@ namespace KerbinHighways
             }
             int[] bottom = { 0, 3, 2, 1 };
             // The first cap lists the ring corners in reverse order (0, 3, 2, 1).
-            for (int v = 0; v < 4; v++) if (!Same(s.Vertices[v], rings[0][bottom[v]]) || !Same(s.Vertices[count - 4 + v], rings[middle][v])) return null;
+            for (int v = 0; v < 4; v++) if (!Same(s.Vertices[v], rings[0][bottom[v]]) || !Same(s.Vertices[count - 4 + v], rings[segments][v])) return null;
             List<int> keep = Stations(rings, 0.08f);
             // With no ring removed the mesh is returned unchanged.
             if (keep.Count >= rings.Length) return null;

@@ -174,7 +174,7 @@ namespace KerbinHighways
             return texture;
         }
 
-        // Build KK's own multi-texture ground shader.
+        // Builds a material on KK's own multi-texture ground shader.
         internal static Material Create(Texture texture, Color ground)
         {
             // The shader is fetched once through reflection from Kerbal Konstructs' internal

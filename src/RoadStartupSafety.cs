@@ -17,8 +17,8 @@ namespace KerbinHighways {
         internal static bool Waiting { get; private set; }
         internal static string Status { get; private set; } = "";
         internal static bool CanObserve(bool landed, bool loaded) => landed && loaded;
-        internal static bool Ready(bool cutting, bool localCutting, bool fills, bool road) =>
-            road && (cutting ? localCutting : fills);
+        internal static bool Ready(bool cutting, bool localCutting, bool fills, bool roadReady) =>
+            roadReady && (cutting ? localCutting : fills);
         internal static bool Near(EarthSegment s, Vector3d point) => TryFormation(s, point, out _);
         internal static bool TryFormation(EarthSegment s, Vector3d point, out double height) {
             // The point is projected onto the segment's mean radius so the along-road fraction is

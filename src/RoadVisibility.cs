@@ -17,13 +17,13 @@ namespace KerbinHighways {
         /// These private members are read by reflection; any that are not found become null and the
         /// code guarding them skips or throws.
         /// </summary>
-        static readonly FieldInfo Active = typeof(KerbalKonstructs.Core.StaticInstance).GetField("isActive", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        static readonly FieldInfo Group = typeof(KerbalKonstructs.Core.StaticInstance).GetField("groupCenter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        static readonly FieldInfo MeshRoot = typeof(KerbalKonstructs.Core.StaticInstance).GetField("_mesh", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        static readonly FieldInfo Spawned = typeof(KerbalKonstructs.Core.StaticInstance).GetField("isSpawned", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        static readonly FieldInfo OriginalScale = typeof(KerbalKonstructs.Core.StaticInstance).GetField("origScale", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        static readonly MethodInfo Activate = typeof(KerbalKonstructs.Core.StaticInstance).GetMethod("Activate", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        static readonly MethodInfo Deactivate = typeof(KerbalKonstructs.Core.StaticInstance).GetMethod("Deactivate", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        static readonly FieldInfo Active = typeof(KerbalKonstructs.Core.StaticInstance).GetField("isActive", Flags);
+        static readonly FieldInfo Group = typeof(KerbalKonstructs.Core.StaticInstance).GetField("groupCenter", Flags);
+        static readonly FieldInfo MeshRoot = typeof(KerbalKonstructs.Core.StaticInstance).GetField("_mesh", Flags);
+        static readonly FieldInfo Spawned = typeof(KerbalKonstructs.Core.StaticInstance).GetField("isSpawned", Flags);
+        static readonly FieldInfo OriginalScale = typeof(KerbalKonstructs.Core.StaticInstance).GetField("origScale", Flags);
+        static readonly MethodInfo Activate = typeof(KerbalKonstructs.Core.StaticInstance).GetMethod("Activate", Flags);
+        static readonly MethodInfo Deactivate = typeof(KerbalKonstructs.Core.StaticInstance).GetMethod("Deactivate", Flags);
         static readonly FieldInfo Range = typeof(KerbalKonstructs.KerbalKonstructs).GetField("localGroupRange", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         static bool requested = true;
         HighwaysSave observed;
@@ -143,9 +143,9 @@ namespace KerbinHighways {
                     if (!Owns(instance, group) || group.gameObject == null) continue;
                     if (KKAdapter.ReanchorPrivateGroup(instance, group)) repairs++;
                     var relative = (Vector3d)group.gameObject.transform.position - center;
-                    double distance = relative.sqrMagnitude;
-                    if (!VisibilityRecovery.Usable(distance, range)) continue;
-                    bool wanted = VisibilityRecovery.InRange(distance, range);
+                    double distanceSquared = relative.sqrMagnitude;
+                    if (!VisibilityRecovery.Usable(distanceSquared, range)) continue;
+                    bool wanted = VisibilityRecovery.InRange(distanceSquared, range);
                     if (Reconcile(instance, group, wanted)) repairs++;
                 } catch (Exception e) {
                     // Errors are logged at most once every 30 s so a failing road cannot flood the

@@ -23,10 +23,10 @@ namespace KerbinHighways
                 CultureInfo.InvariantCulture, out authored) &&
                 !float.IsNaN(authored) && !float.IsInfinity(authored)
                     ? Mathf.Clamp(authored, 0f, 2f) : 0.75f;
-            int ansel;
+            int anisotropy;
             // Integer anisotropy is parsed with the current culture and clamped to 0..4; anything
             // unreadable gives 4.
-            Anisotropy = node != null && int.TryParse(node.GetValue("anisotropy"), out ansel) ? Mathf.Clamp(ansel, 0, 4) : 4;
+            Anisotropy = node != null && int.TryParse(node.GetValue("anisotropy"), out anisotropy) ? Mathf.Clamp(anisotropy, 0, 4) : 4;
             // Sign bias is clamped to -2..0, so signs can only sharpen, never blur.
             SignMipBias = node != null && float.TryParse(node.GetValue("signMipBias"), NumberStyles.Float,
                 CultureInfo.InvariantCulture, out authored) &&
