@@ -127,23 +127,20 @@ namespace KerbinHighways
             if (reset == null) yield break;
             Status = "Removing all generated terrain and clearing fill/cutting caches…";
             while (!reset.IsCompleted) yield return int.MinValue;
-            int removed;
-            // A failed clear fails this run, but still ends the reset, so later builds neither
-            // rethrow its fault nor use the retired fill cache.
-            try { removed = reset.GetAwaiter().GetResult(); }
-            catch (Exception) when (ReferenceEquals(cacheResetWork, reset))
-            {
-                fillCache = new(CacheDirectory("FillCache"));
-                cacheResetWork = null;
-                throw;
-            }
             // A newer hard reset may have replaced the task while this one was awaited; only the
             // run that awaited the current task swaps in a fresh fill cache and clears the field,
-            // so a later reset is not treated as finished.
-            if (ReferenceEquals(cacheResetWork, reset))
+            // so a later reset is not treated as finished. This happens before the result is
+            // read, so a failed clear fails this run but still ends the reset, and later builds
+            // neither rethrow its fault nor use the retired fill cache.
+            bool current = ReferenceEquals(cacheResetWork, reset);
+            if (current)
             {
                 fillCache = new(CacheDirectory("FillCache"));
                 cacheResetWork = null;
+            }
+            int removed = reset.GetAwaiter().GetResult();
+            if (current)
+            {
                 Debug.Log($"[KerbinHighways] Hard terrain reset: removed generated meshes/controller; " +
                           $"cleared {removed} disk cache entries; rebuilding from fresh sources.");
             }
